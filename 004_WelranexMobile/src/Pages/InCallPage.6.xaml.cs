@@ -1,0 +1,5 @@
+namespace Welranex.Mobile.Pages;
+
+public partial class InCallPage : ContentPage, IQueryAttributable
+{
+}

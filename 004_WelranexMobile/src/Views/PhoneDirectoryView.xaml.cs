@@ -1,0 +1,25 @@
+using Welranex.Mobile.ViewModels;
+using Microsoft.Maui.Controls;
+
+namespace Welranex.Mobile.Views;
+
+public partial class PhoneDirectoryView : ContentView
+{
+    /// <summary>
+    /// Raised with the tapped row.
+    /// </summary>
+    public event EventHandler<PhoneDirectoryRow>? RowActivated;
+
+    public PhoneDirectoryView()
+    {
+        InitializeComponent();
+    }
+
+    private void OnRowTapped(object? sender, TappedEventArgs e)
+    {
+        // The tapped row Grid inherits its item's BindingContext; anything else, such as a group
+        // or null, is ignored.
+        if ((sender as BindableObject)?.BindingContext is PhoneDirectoryRow row)
+            RowActivated?.Invoke(this, row);
+    }
+}
