@@ -61,3 +61,24 @@ public readonly record struct TunnelFrame(
     public static TunnelFrame Media(ushort streamId, ReadOnlyMemory<byte> packet)
         => new(TunnelFrameType.Media, streamId, packet);
 }
+
+/// <summary>
+/// The 6-byte frame header [type u8][flags u8][streamId u16][length u16], in network byte order.
+/// A type the enum does not name still parses.
+/// </summary>
+public readonly record struct FrameHeader(TunnelFrameType Type, FrameFlags Flags, ushort StreamId, ushort Length)
+{
+    public const int Size = 6;
+
+    public static FrameHeader Parse(ReadOnlySpan<byte> buffer)
+        => new((TunnelFrameType)buffer[0], (FrameFlags)buffer[1],
+            BinaryPrimitives.ReadUInt16BigEndian(buffer[2..]), BinaryPrimitives.ReadUInt16BigEndian(buffer[4..]));
+
+    public void WriteTo(Span<byte> buffer)
+    {
+        buffer[0] = (byte)Type;
+        buffer[1] = (byte)Flags;
+        BinaryPrimitives.WriteUInt16BigEndian(buffer[2..], StreamId);
+        BinaryPrimitives.WriteUInt16BigEndian(buffer[4..], Length);
+    }
+}

@@ -11,7 +11,7 @@ public static class TunnelClient
     public static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(15);
 
     /// <summary>Diagnostics sink. Null = silent.</summary>
-    public static Action<string>? Trace { get; }
+    public static Action<string>? Trace { get; set; }
 
     public static Task<TunnelConnection> ConnectAsync(
         string host,
