@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using System.Text.Json.Serialization;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -86,4 +87,15 @@ public sealed record DevConfig
     /// <summary>The CA certificate from <see cref="CaCertPem"/>.</summary>
     public X509Certificate2 CaCertificate()
         => X509Certificate2.CreateFromPem(this.CaCertPem.AsSpan());
+}
+
+/// <summary>Dialing-relevant switches as the host exports them; none is read yet.</summary>
+public sealed record DialSettings;
+
+/// <summary>The stored device config.</summary>
+public sealed class DevConfigJsonContext : ReflectionJsonContext
+{
+    public static DevConfigJsonContext Default { get; } = new();
+
+    public JsonTypeInfo<DevConfig> DevConfig => Info<DevConfig>();
 }

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 
 namespace Welranex.Mobile.Services;
 
@@ -284,4 +285,15 @@ public sealed record SignInEnvelope
     /// Read only when Status is "ok".
     /// </summary>
     public DevConfig? Config { get; init; }
+}
+
+/// <summary>The sign-in and provisioning bodies.</summary>
+public sealed class EnrollmentJsonContext : ReflectionJsonContext
+{
+    public static EnrollmentJsonContext Default { get; } = new();
+
+    public JsonTypeInfo<AuthOptions> AuthOptions => Info<AuthOptions>();
+    public JsonTypeInfo<AppSignInRequest> AppSignInRequest => Info<AppSignInRequest>();
+    public JsonTypeInfo<SignInEnvelope> SignInEnvelope => Info<SignInEnvelope>();
+    public JsonTypeInfo<DevConfig> DevConfig => Info<DevConfig>();
 }

@@ -16,5 +16,7 @@ public enum FeedStatus
     /// <summary>
     /// Unlike Unauthorized, signing in again does not help with Forbidden.
     /// </summary>
-    Forbidden       // 403 - not permitted, no point retrying
+    Forbidden,      // 403 - not permitted, no point retrying
+    NotFound,       // 404 - the resource is gone
+    NoConfig,       // no device config or token to ask with
 }

@@ -67,3 +67,17 @@ public sealed record CallStateEvent
 
     public string? PartyName { get; init; }
 }
+
+/// <summary>
+/// One extension's live call in the server's baseline, shaped like <see cref="CallStateEvent"/>.
+/// </summary>
+public sealed record PresenceCallEntry
+{
+    public string Extension { get; init; } = "";
+
+    public string State { get; init; } = "";
+
+    public string? PartyNumber { get; init; }
+
+    public string? PartyName { get; init; }
+}

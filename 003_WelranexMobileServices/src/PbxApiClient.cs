@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Text.Json.Serialization.Metadata;
 
 namespace Welranex.Mobile.Services;
 
@@ -267,4 +268,78 @@ public sealed record PbxAbandonedCall
     /// Defaults to false when the field is absent.
     /// </summary>
     public bool CalledBack { get; init; }
+}
+
+/// <summary>One voicemail in the signed-in user's inbox.</summary>
+public sealed record PbxVoicemailEntry
+{
+    public string Id { get; init; } = "";
+    public string From { get; init; } = "";
+    public string? FromName { get; init; }
+    public DateTimeOffset? ReceivedUtc { get; init; }
+    public int DurationSeconds { get; init; }
+    public bool Heard { get; init; }
+    public string? Transcript { get; init; }
+    public bool Saved { get; init; }
+}
+
+/// <summary>The presence that landed after a presence write.</summary>
+public sealed record PbxPresenceResult
+{
+    public string? Presence { get; init; }
+}
+
+/// <summary>The user's recordings, and whether recording is on and deleting is allowed.</summary>
+public sealed record PbxRecordingsFeed
+{
+    public bool Enabled { get; init; }
+    public bool CanDelete { get; init; }
+    public List<PbxRecordingEntry> Items { get; init; } = [];
+}
+
+/// <summary>One call recording; Direction "out" is an outbound call.</summary>
+public sealed record PbxRecordingEntry
+{
+    public int Id { get; init; }
+    public string Direction { get; init; } = "";
+    public string Number { get; init; } = "";
+    public string? DisplayName { get; init; }
+    public DateTimeOffset StartedUtc { get; init; }
+    public int DurationSeconds { get; init; }
+    public long? SizeBytes { get; init; }
+}
+
+/// <summary>Whether the active call is being recorded after a record on/off request.</summary>
+public sealed record PbxCallRecordResult
+{
+    public bool Recording { get; init; }
+}
+
+/// <summary>The PBX REST bodies.</summary>
+public sealed class PbxApiJsonContext : ReflectionJsonContext
+{
+    public static PbxApiJsonContext Default { get; } = new();
+
+    public JsonTypeInfo<List<PbxDirectoryEntry>> ListPbxDirectoryEntry => Info<List<PbxDirectoryEntry>>();
+    public JsonTypeInfo<List<PbxContactEntry>> ListPbxContactEntry => Info<List<PbxContactEntry>>();
+    public JsonTypeInfo<List<PbxHistoryEntry>> ListPbxHistoryEntry => Info<List<PbxHistoryEntry>>();
+    public JsonTypeInfo<List<PbxBlfEntry>> ListPbxBlfEntry => Info<List<PbxBlfEntry>>();
+    public JsonTypeInfo<List<PbxVoicemailEntry>> ListPbxVoicemailEntry => Info<List<PbxVoicemailEntry>>();
+    public JsonTypeInfo<List<PbxMeetingEntry>> ListPbxMeetingEntry => Info<List<PbxMeetingEntry>>();
+    public JsonTypeInfo<List<PbxAbandonedCall>> ListPbxAbandonedCall => Info<List<PbxAbandonedCall>>();
+    public JsonTypeInfo<PbxVoicemailDeleteRequest> PbxVoicemailDeleteRequest => Info<PbxVoicemailDeleteRequest>();
+    public JsonTypeInfo<PbxVoicemailDeleteResult> PbxVoicemailDeleteResult => Info<PbxVoicemailDeleteResult>();
+    public JsonTypeInfo<PbxVoicemailSavedResult> PbxVoicemailSavedResult => Info<PbxVoicemailSavedResult>();
+    public JsonTypeInfo<PbxPresenceRequest> PbxPresenceRequest => Info<PbxPresenceRequest>();
+    public JsonTypeInfo<PbxPresenceResult> PbxPresenceResult => Info<PbxPresenceResult>();
+    public JsonTypeInfo<PbxRecordingsFeed> PbxRecordingsFeed => Info<PbxRecordingsFeed>();
+    public JsonTypeInfo<PbxCallRecordRequest> PbxCallRecordRequest => Info<PbxCallRecordRequest>();
+    public JsonTypeInfo<PbxCallRecordResult> PbxCallRecordResult => Info<PbxCallRecordResult>();
+    public JsonTypeInfo<PbxMergeResult> PbxMergeResult => Info<PbxMergeResult>();
+    public JsonTypeInfo<PbxMeetingEntry> PbxMeetingEntry => Info<PbxMeetingEntry>();
+    public JsonTypeInfo<PbxCtiDialRequest> PbxCtiDialRequest => Info<PbxCtiDialRequest>();
+    public JsonTypeInfo<PbxCtiDialResult> PbxCtiDialResult => Info<PbxCtiDialResult>();
+    public JsonTypeInfo<PbxMe> PbxMe => Info<PbxMe>();
+    public JsonTypeInfo<PbxQueueState> PbxQueueState => Info<PbxQueueState>();
+    public JsonTypeInfo<PbxQueueStatusRequest> PbxQueueStatusRequest => Info<PbxQueueStatusRequest>();
 }

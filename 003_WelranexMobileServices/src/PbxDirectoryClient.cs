@@ -13,8 +13,6 @@ public sealed record PbxDirectoryEntry
     public string Note { get; init; } = "";
 }
 
-public enum FeedStatus { Ok, Unauthorized, Blocked, NotFound, Failed }
-
 public sealed record FeedResult<T>(T? Value, FeedStatus Status, string? Error = null) where T : class
 {
     /// <summary>
