@@ -1,4 +1,3 @@
-using System.IO.Pipelines;
 using System.Text;
 using Welranex.Tunnel.Protocol;
 
@@ -6,39 +5,13 @@ namespace Welranex.Tests.Tunnel;
 
 public class TunnelConnectionTests
 {
-    /// <summary>One end of an in-memory duplex link: reads what the other end writes.</summary>
-    private sealed class PipeEnd(Stream input, Stream output) : Stream
-    {
-        public override bool CanRead => true;
-        public override bool CanWrite => true;
-        public override bool CanSeek => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() => output.Flush();
-        public override Task FlushAsync(CancellationToken ct) => output.FlushAsync(ct);
-        public override int Read(byte[] buffer, int offset, int count) => input.Read(buffer, offset, count);
-        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default) => input.ReadAsync(buffer, ct);
-        public override void Write(byte[] buffer, int offset, int count) => output.Write(buffer, offset, count);
-        public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default) => output.WriteAsync(buffer, ct);
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        protected override void Dispose(bool disposing) { input.Dispose(); output.Dispose(); }
-    }
-
-    private static (Stream client, Stream server) Link()
-    {
-        var a = new Pipe();
-        var b = new Pipe();
-        return (new PipeEnd(a.Reader.AsStream(), b.Writer.AsStream()), new PipeEnd(b.Reader.AsStream(), a.Writer.AsStream()));
-    }
-
     private static readonly HelloMessage Hello = new() { Role = TunnelRole.Mobile, Tenant = "1", Identity = "201" };
 
     /// <summary>Reads the client's HELLO, answers with one frame, and returns the server's reader and writer.</summary>
-    private static async Task<(TunnelFrameReader, TunnelFrameWriter, TunnelConnection)> HandshakeAsync(
+    internal static async Task<(TunnelFrameReader, TunnelFrameWriter, TunnelConnection)> HandshakeAsync(
         TunnelFrameType replyType, string replyJson)
     {
-        var (client, server) = Link();
+        var (client, server) = TestLink.Create();
         var reader = new TunnelFrameReader(server);
         var writer = new TunnelFrameWriter(server);
         var connecting = TunnelConnection.ConnectAsync(client, Hello);
