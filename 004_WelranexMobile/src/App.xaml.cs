@@ -65,7 +65,7 @@ public partial class App : Application
             // Any state other than ringing stops the local ring.
             if (state != CallState.Ringing) _audio.StopRingingAsync();
             if (state == CallState.Ended) _nativeCallUi.ReportEnded();
-            else if (state == CallState.InCall) _nativeCallUi.ReportAnswered();
+            else if (state == CallState.Answered) _nativeCallUi.ReportAnswered();
         };
     }
 

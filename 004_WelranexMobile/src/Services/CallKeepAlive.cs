@@ -6,6 +6,7 @@ namespace Welranex.Mobile.Services;
 /// </summary>
 public interface ICallKeepAlive
 {
+    /// <summary>Call once at app startup, before any call.</summary>
     void Initialize();
 }
 

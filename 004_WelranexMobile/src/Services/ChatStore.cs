@@ -72,7 +72,7 @@ public sealed class ChatStore
         // Roster add/leave (incl. our own removal): the narrowest correct
         // action is a resync of the (small) list — the next GetConversationsAsync
         // 404s for us in the removed case, which drops the conversation.
-        _live.ConversationChanged += _ => _ = ResyncAsync();
+        _live.ConversationChanged += conversationId => _ = ResyncAsync();
         _live.PresenceChanged += (ext, online) => PresenceChanged?.Invoke(ext, online);
         _live.SmsMessagePosted += OnSmsLiveMessage;
         _live.SmsStatusChanged += e => SmsStatusChanged?.Invoke(e);

@@ -191,7 +191,7 @@ public sealed class FakePbxData : IPbxData
     /// source.
     /// </summary>
     public Task<RecordingsFeed> GetRecordingsAsync() =>
-        Task.FromResult(new RecordingsFeed(SourceAvailable: true, Degraded: false, Recordings: Array.Empty<RecordingItem>()));
+        Task.FromResult(new RecordingsFeed(Enabled: true, CanDelete: false, Items: Array.Empty<RecordingItem>()));
 
     public Task<PbxVoicemailAudio?> GetRecordingAudioAsync(int id) => Task.FromResult<PbxVoicemailAudio?>(null);
     /// <summary>

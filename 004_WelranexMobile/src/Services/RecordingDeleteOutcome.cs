@@ -17,6 +17,10 @@ public enum RecordingDeleteOutcome
     /// </summary>
     NotAllowed,
     /// <summary>
+    /// The recording was already gone from the server.
+    /// </summary>
+    NotFound,
+    /// <summary>
     /// A transport error or genuine failure that the page should report.
     /// </summary>
     Failed,

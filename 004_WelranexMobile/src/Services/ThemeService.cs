@@ -5,8 +5,6 @@ using Welranex.Mobile.Resources.Styles;
 
 namespace Welranex.Mobile.Services;
 
-public enum ThemeMode { Auto, Light, Dark }
-
 /// <summary>
 /// Follows the OS appearance (or an in-app override) by swapping the colour-token
 /// ResourceDictionary at runtime — DynamicResource bindings pick it up immediately.
@@ -25,11 +23,11 @@ public sealed class ThemeService
 
     public void Initialize()
     {
-        // The parse is case-insensitive; a missing or unrecognised setting falls back to Auto.
-        Mode = Enum.TryParse<ThemeMode>(_store.ThemeSetting, true, out var m) ? m : ThemeMode.Auto;
+        // The parse is case-insensitive; a missing or unrecognised setting falls back to System.
+        Mode = Enum.TryParse<ThemeMode>(_store.ThemeSetting, true, out var m) ? m : ThemeMode.System;
         var app = Application.Current;
         if (app is not null)
-        app.RequestedThemeChanged += (_, _) => { if (Mode == ThemeMode.Auto) Apply(notify: true); };
+        app.RequestedThemeChanged += (_, _) => { if (Mode == ThemeMode.System) Apply(notify: true); };
         // IsDark starts false, so without this reset a light first apply would return before
         // setting the status bar.
         _initialized = false;   // the first Apply always runs
@@ -51,7 +49,7 @@ public sealed class ThemeService
         if (app is null) return;
 
         bool dark = Mode == ThemeMode.Dark ||
-                    (Mode == ThemeMode.Auto && app.RequestedTheme == AppTheme.Dark);
+                    (Mode == ThemeMode.System && app.RequestedTheme == AppTheme.Dark);
         // After initialisation, an unchanged dark state skips the dictionary swap.
         if (_initialized && dark == IsDark) return;
 

@@ -39,7 +39,7 @@ public sealed class ConnectingViewModel : ViewModelBase, IQueryAttributable
                 }
                 switch (state)
                 {
-                    case CallState.OnCall:
+                    case CallState.Answered:
                         await GoInCallAsync();
                         break;
                     case CallState.Ended:

@@ -308,7 +308,7 @@ public sealed class EnrollmentViewModel : ViewModelBase
             var result = await _client.SignInAsync(BaseUrl, Username.Trim(), Password, TwoFactorStep ? SecurityCode.Trim() : null, DeviceLabel, PlatformName);
             switch (result.Status)
             {
-                case SignInStatus.Ok:
+                case SignInStatus.Success:
                     ProvisioningStage = 2;
                     // A short pause lets the checklist visibly advance before the slower
                     // completion steps start.
@@ -320,11 +320,11 @@ public sealed class EnrollmentViewModel : ViewModelBase
                     SecurityCode = "";
                     await Shell.Current.GoToAsync("..");
                     break;
-                case SignInStatus.TwoFactorLockedOut:
+                case SignInStatus.EnrollmentRequired:
                     SignInError = "Two-factor setup is required for your account. Finish setting it up in the Welranex web client, then sign in here again.";
                     await Shell.Current.GoToAsync("..");
                     break;
-                case SignInStatus.InvalidSecurityCode:
+                case SignInStatus.InvalidCredentials:
                     // An invalid code returns to the credentials form rather than retrying the
                     // code, so the user signs in again from scratch.
                     TwoFactorStep = false;

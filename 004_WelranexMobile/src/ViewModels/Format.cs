@@ -47,4 +47,20 @@ public static class Format
     public static string CallTimer(TimeSpan elapsed) => elapsed.TotalHours >= 1
         ? elapsed.ToString(@"h\:mm\:ss")
         : elapsed.ToString(@"mm\:ss");
+
+    /// <summary>
+    /// Display form of a phone number: ten digits read as (513) 555-0142 and eleven starting with 1
+    /// as +1 (513) 555-0142. Extensions, SIP addresses and anything else stay as given.
+    /// </summary>
+    public static string Number(string number)
+    {
+        if (number.Any(c => !char.IsDigit(c) && c is not ('+' or ' ' or '-' or '(' or ')' or '.'))) return number;
+        var d = new string(number.Where(char.IsDigit).ToArray());
+        return d.Length switch
+        {
+            10 => $"({d[..3]}) {d[3..6]}-{d[6..]}",
+            11 when d[0] == '1' => $"+1 ({d[1..4]}) {d[4..7]}-{d[7..]}",
+            _ => number,
+        };
+    }
 }

@@ -101,7 +101,7 @@ public sealed partial class InCallViewModel : ViewModelBase
             }
             switch (state)
             {
-                case ConsultState.Starting:
+                case ConsultState.Ringing:
                     _lastConsultError = string.Empty;
                     // Keeps the number the user typed when the session has no consult party number
                     // yet.
@@ -113,7 +113,7 @@ public sealed partial class InCallViewModel : ViewModelBase
                     // mute and hold are re-read from the session instead of kept locally.
                     SyncCallControls();
                     break;
-                case ConsultState.Ready:
+                case ConsultState.Answered:
                     ConsultAnswered = true;
                     ConsultStatusText = "Connected — announce the caller";
                     break;
@@ -123,7 +123,7 @@ public sealed partial class InCallViewModel : ViewModelBase
                     // completes for the specific reason to reach the prompt.
                     _lastConsultError = reason ?? "Consult failed";
                     break;
-                case ConsultState.Closed:
+                case ConsultState.None:
                     IsConsultOpen = false;
                     ConsultAnswered = false;
                     // the remote party changed (e.g. a merge turned the call into a conference): show it
@@ -166,7 +166,7 @@ public sealed partial class InCallViewModel : ViewModelBase
             _consultNumber = _session.ConsultPartyNumber ?? string.Empty;
             // A consult that is already open is restored in the state it reached, so reopening the
             // screen doesn't show "Ringing…" for a party that already answered.
-            _consultAnswered = _session.ConsultState == ConsultState.Ready;
+            _consultAnswered = _session.ConsultState == ConsultState.Answered;
             _consultStatusText = _consultAnswered
                 ? "Connected — announce the caller"
                 : "Ringing…";
@@ -345,6 +345,9 @@ public sealed partial class InCallViewModel : ViewModelBase
         }
         return name;
     }
+
+    /// <summary>The digits alone, so "+1 555 0100" and "15550100" match.</summary>
+    private static string DigitsKey(string? text) => new((text ?? "").Where(char.IsDigit).ToArray());
 
     private async Task ResolveNameAsync(string number)
     {

@@ -145,7 +145,7 @@ public sealed class IncomingCallViewModel : ViewModelBase
 			// Answered from the system notification or the native ringing screen:
 			// the call is up, so leave for the in-call screen through the same
 			// local route answering takes.
-			if (state == CallState.InCall && !_leaving)
+			if (state == CallState.Answered && !_leaving)
 			{
 				_leaving = true;
 				Detach();

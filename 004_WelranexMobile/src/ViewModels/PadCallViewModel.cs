@@ -178,7 +178,7 @@ public sealed class PadCallViewModel : ViewModelBase, IDisposable
 
 			switch (state)
 			{
-				case CallState.InCall:
+				case CallState.Answered:
 					// Remote answered — refresh identity and update state text.
 					Refresh();
 					OnPropertyChanged(nameof(StateText));

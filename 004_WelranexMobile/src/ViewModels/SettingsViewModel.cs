@@ -82,7 +82,7 @@ public sealed class SettingsViewModel : ViewModelBase
         // labels in enum declaration order and hold at least as many entries as the enum has
         // values; an extra enum value throws IndexOutOfRangeException here. Only the first row is
         // highlighted.
-        rows.AddRange(Enum.GetValues<HotkeyAction>().Select((a, i) => new HotkeyRowViewModel(this, a, hotkeyLabels[i], highlight: i == 0)));
+        rows.AddRange(Enum.GetValues<HotkeyAction>().Select((a, i) => new HotkeyRowViewModel(this, a, hotkeyLabels[i], isFirst: i == 0)));
         HotkeyRows = rows;
         _onRegistrations = () => MainThread.BeginInvokeOnMainThread(() =>
         {
@@ -577,8 +577,8 @@ public sealed class SettingsViewModel : ViewModelBase
         get => _desktopUi.DialDevice == DialDevice.DeskPhone ? "Desk phone" : "This app";
         set
         {
-            // Any value other than "Desk phone" maps to ThisApp.
-            var device = value == "Desk phone" ? DialDevice.DeskPhone : DialDevice.ThisApp;
+            // Any value other than "Desk phone" maps to App.
+            var device = value == "Desk phone" ? DialDevice.DeskPhone : DialDevice.App;
             if (_desktopUi.DialDevice == device)
                 return;
             _desktopUi.DialDevice = device;

@@ -144,6 +144,7 @@ public sealed class VoicemailViewModel : ViewModelBase
     {
         // DesktopFilterIndex is a remap of the same field, so desktop bindings are told it changed
         // before the list is rebuilt.
+        get => _filterIndex;
         set { if (Set(ref _filterIndex, value)) { OnPropertyChanged(nameof(DesktopFilterIndex)); Apply(); } }
     }
 

@@ -334,7 +334,7 @@ internal sealed class HidHeadsetService : IHeadsetControls
             // Any other non-None command becomes Mute.
             var action = cmd switch
             {
-                HeadsetCommand.AnswerCall => HotkeyAction.AnswerCall,
+                HeadsetCommand.Answer => HotkeyAction.AnswerCall,
                 HeadsetCommand.HangUp => HotkeyAction.HangUp,
                 _ => HotkeyAction.Mute
             };
@@ -353,12 +353,12 @@ internal sealed class HidHeadsetService : IHeadsetControls
                 case CallState.Incoming:
                     _ = SendLedsAsync(offHook: false, ring: true, mute: false);
                     break;
-                case CallState.Active:
+                case CallState.Answered:
                     _ = SendLedsAsync(offHook: true, ring: false, mute: _session.IsMuted);
                     StartMuteSync();
                     break;
                 case CallState.Idle:
-                case CallState.Failed:
+                case CallState.Ended:
                     StopMuteSync();
                     lock (_interpreter) _interpreter.OnCallEnded();
                     // Ending or failing a call clears every LED. The interpreter is reset
