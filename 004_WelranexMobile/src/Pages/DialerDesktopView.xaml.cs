@@ -7,6 +7,8 @@ namespace Welranex.Mobile.Pages;
 /// <summary>Dialer pane body.</summary>
 public partial class DialerDesktopView : ContentView
 {
+    private Border FieldFocusRing;
+
     public DialerDesktopView()
     {
         InitializeComponent();

@@ -7,14 +7,6 @@ namespace Welranex.Mobile.Pages;
 public partial class InCallPage : ContentPage, IQueryAttributable
 {
     /// <summary>
-    /// No BindingContext is set here, so taps do nothing until one is assigned.
-    /// </summary>
-    public InCallPage()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
     /// Shared handler for every transfer keypad button; the button's Text is appended as the digit,
     /// so each button's label must be exactly the character to add.
     /// </summary>
@@ -25,7 +17,7 @@ public partial class InCallPage : ContentPage, IQueryAttributable
             sender is Button button)
         {
             // Append the digit to the transfer number
-            viewModel.TransferNumberText += button.Text;
+            viewModel.TransferTarget += button.Text;
         }
     }
 }

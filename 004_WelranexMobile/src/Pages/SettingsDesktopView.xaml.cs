@@ -12,6 +12,10 @@ public partial class SettingsDesktopView : ContentView
     /// </summary>
     private readonly Dictionary<string, (string Title, System.Func<View> Factory)> _pages;
     private readonly Dictionary<string, View> _created = new();
+    private ScreenBar ShellBar;
+    private SubHeader SubHead;
+    private ScrollView ShellScroll;
+    private Grid SubHost;
 
     public SettingsDesktopView()
     {

@@ -6,6 +6,9 @@ namespace Welranex.Mobile.Pages;
 public partial class SettingsPage : ContentPage
 {
     private readonly SettingsViewModel _vm;
+    private Switch MobileDataSwitch;
+    private Switch TranscriptSwitch;
+    private Switch KeepConnectedSwitch;
     /// <summary>
     /// True only while the constructor loads the stored preferences into the switches.
     /// </summary>

@@ -11,7 +11,12 @@ using Microsoft.Maui.Graphics;
 /// </summary>
 public partial class SignInPage : ContentPage
 {
-	public SignInPage() => InitializeComponent();
+	public SignInPage(EnrollmentViewModel vm)
+	{
+		BindingContext = vm;
+		InitializeComponent();
+		BindableLayout.SetItemTemplate(ProvidersHost, ProviderButtonTemplate);
+	}
 
 	/// <summary>Template for a single provider button.</summary>
 	internal static DataTemplate ProviderButtonTemplate => new(() =>
@@ -22,17 +27,4 @@ public partial class SignInPage : ContentPage
 		button.SetBinding(Button.CommandProperty, static (ProviderButton provider) => provider.TapCommand);
 		return button;
 	});
-
-	protected override void OnAppearing()
-	{
-		base.OnAppearing();
-		#if WINDOWS
-		OnboardingShell? shell = this.Parent as OnboardingShell ?? this.Window?.Parent as OnboardingShell;
-
-		if (shell is not null)
-			OnboardingShell.ConfigureSignInWindow(this);
-		#endif
-		if (this.BindingContext is SignInViewModel vm)
-			vm.Refresh();
-	}
 }

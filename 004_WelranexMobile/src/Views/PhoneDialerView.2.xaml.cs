@@ -5,20 +5,6 @@ namespace Welranex.Mobile.Views;
 
 public partial class PhoneDialerView : ContentView
 {
-    public bool Tablet
-    {
-        get => (bool)GetValue(TabletProperty);
-        set => SetValue(TabletProperty, value);
-    }
-
-    /// <summary>
-    /// Defaults to false, and the change callback runs ApplyTablet only when the value actually
-    /// changes, not for the default.
-    /// </summary>
-    public static readonly BindableProperty TabletProperty =
-        BindableProperty.Create(nameof(Tablet), typeof(bool), typeof(PhoneDialerView), false,
-            propertyChanged: (b, _, v) => ((PhoneDialerView)b).ApplyTablet((bool)v));
-
     private View BuildDialerLayout()
     {
         var statusDot = new BoxView { WidthRequest = 10, HeightRequest = 10, CornerRadius = 5 };

@@ -14,6 +14,9 @@ public partial class PhoneDialerView : ContentView
     /// </summary>
     public event EventHandler<string>? CallRequested;
 
+    private Grid Root;
+    private VerticalStackLayout DisplayArea;
+
     public PhoneDialerView()
     {
         InitializeComponent();
