@@ -62,8 +62,8 @@ public partial class App : Application
         _session.IncomingCall += OnIncomingCall;
         _session.CallStateChanged += (state, _) =>
         {
-            // Any state other than ringing stops the local ring.
-            if (state != CallState.Ringing) _audio.StopRingingAsync();
+            // Any state other than inbound ringing stops the local ring.
+            if (state != CallState.Incoming) _audio.StopRingingAsync();
             if (state == CallState.Ended) _nativeCallUi.ReportEnded();
             else if (state == CallState.Answered) _nativeCallUi.ReportAnswered();
         };

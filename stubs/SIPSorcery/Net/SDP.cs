@@ -1,5 +1,5 @@
 // Stand-in for the SIPSorcery library, written from the project's call sites
-// (003 CallSdp.cs, TunnelMediaSession.cs). Not the real SIPSorcery code.
+// (003 CallSdp.cs, TunnelMediaSession.cs, TunnelSession.cs). Not the real SIPSorcery code.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -107,8 +107,62 @@ public sealed class SDP(IPAddress address)
     public SDPConnectionInformation? Connection { get; set; }
     public List<SDPMediaAnnouncement> Media { get; } = [];
 
+    /// <summary>Set for a parsed description: its text, returned verbatim by <see cref="ToString"/>.</summary>
+    private string? _text;
+
+    /// <summary>
+    /// Wraps received SDP text. Only the text and the stream direction are read back (callers
+    /// negotiate from the text), so <see cref="Media"/> stays empty.
+    /// </summary>
+    public static SDP ParseSDPDescription(string sdpText)
+    {
+        if (!sdpText.TrimStart().StartsWith("v=", StringComparison.Ordinal))
+            throw new FormatException("Not an SDP description.");
+        return new SDP(IPAddress.Any) { _text = sdpText };
+    }
+
+    /// <summary>
+    /// The direction of the first audio stream: its a=sendrecv/sendonly/recvonly/inactive, else the
+    /// session-level one, else SendRecv; a c= address of 0.0.0.0 (RFC 2543 hold) reads as Inactive.
+    /// </summary>
+    public MediaStreamStatusEnum GetMediaStreamStatus(SDPMediaTypesEnum kind = SDPMediaTypesEnum.audio)
+    {
+        if (_text is null)
+        {
+            var m = Media.FirstOrDefault();
+            return m is null || m.MediaStreamStatus == MediaStreamStatusEnum.None ? MediaStreamStatusEnum.SendRecv : m.MediaStreamStatus;
+        }
+        MediaStreamStatusEnum? session = null, media = null;
+        bool inAudio = false, seenMedia = false, nullAddress = false;
+        foreach (var raw in _text.Split('\n'))
+        {
+            var line = raw.Trim();
+            if (line.StartsWith("m=", StringComparison.Ordinal))
+            {
+                if (inAudio) break;
+                seenMedia = true;
+                inAudio = line.StartsWith("m=" + kind + " ", StringComparison.Ordinal);
+                continue;
+            }
+            if (seenMedia && !inAudio) continue;
+            if (line.StartsWith("c=", StringComparison.Ordinal) && line.EndsWith(" 0.0.0.0", StringComparison.Ordinal)) nullAddress = true;
+            MediaStreamStatusEnum? dir = line switch
+            {
+                "a=sendrecv" => MediaStreamStatusEnum.SendRecv,
+                "a=sendonly" => MediaStreamStatusEnum.SendOnly,
+                "a=recvonly" => MediaStreamStatusEnum.RecvOnly,
+                "a=inactive" => MediaStreamStatusEnum.Inactive,
+                _ => null,
+            };
+            if (dir is null) continue;
+            if (inAudio) media = dir; else session = dir;
+        }
+        return nullAddress ? MediaStreamStatusEnum.Inactive : media ?? session ?? MediaStreamStatusEnum.SendRecv;
+    }
+
     public override string ToString()
     {
+        if (_text is not null) return _text;
         var sb = new StringBuilder();
         sb.Append("v=0").Append(CRLF);
         sb.Append("o=- ").Append(SessionId).Append(" 0 IN ").Append(AddressType(address)).Append(' ').Append(address).Append(CRLF);
