@@ -252,10 +252,10 @@ public partial class App : Application
     {
         if (Current is App app)
         {
-            // enroll is true here because a fresh or changed config must register for push; the
+            // force is true here because a fresh or changed config must register for push; the
             // stored-config path passes false.
             app._supervisor.Start(config);
-            app._push.EnsureAsync(enroll: true);
+            app._push.EnsureAsync(force: true);
         }
         else Task.Run(async () => { try { await session.ConnectAsync(config); } catch (Exception) { } });
     }
@@ -279,6 +279,6 @@ public partial class App : Application
         // Skipped when onboarding or a settings save already started supervision, so a second
         // start is never made.
         if (!_supervisor.IsSupervising) _supervisor.Start(stored.Config);
-        _push.EnsureAsync(enroll: false);
+        _push.EnsureAsync(force: false);
     });
 }

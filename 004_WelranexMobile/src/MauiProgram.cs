@@ -130,7 +130,6 @@ public static class MauiProgram
 
         builder.Services.AddTransient<DialerViewModel>();
         builder.Services.AddTransient<ContactsViewModel>();
-        builder.Services.AddTransient<PhoneDirectoryViewModel>();
 
         builder.Services.AddTransient<ChatPage>();
         builder.Services.AddTransient<DirectoryPage>();

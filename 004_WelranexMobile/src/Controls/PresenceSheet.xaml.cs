@@ -124,7 +124,7 @@ public partial class PresenceSheet : ContentView
             }
 
             var dot = new Ellipse { WidthRequest = 11, HeightRequest = 11, VerticalOptions = LayoutOptions.Center };
-            if (AppRes.TryGet<Color>(PageHeader.PresenceToken(key), out var dotColor))
+            if (AppRes.TryGet<Color>(DesktopShellViewModel.PresenceToken(key), out var dotColor))
             {
                 dot.Fill = new SolidColorBrush(dotColor);
             }

@@ -25,15 +25,15 @@ namespace Welranex.Mobile.Pages
             callerPanel.Children.Add(numberLabel);
 
             var timerLabel = new Label();
-            timerLabel.SetBinding(Label.TextProperty, static (InCallViewModel source) => source.TimerText);
+            timerLabel.SetBinding(Label.TextProperty, nameof(InCallViewModel.TimerText));
             timerLabel.SetBinding(Label.TextColorProperty, static (InCallViewModel source) => source.TimerColor);
             callerPanel.Children.Add(timerLabel);
 
             var keypadPanel = new VerticalStackLayout();
-            keypadPanel.SetBinding(VisualElement.IsVisibleProperty, static (InCallViewModel source) => source.IsKeypadOpen);
+            keypadPanel.SetBinding(VisualElement.IsVisibleProperty, nameof(InCallViewModel.IsKeypadOpen));
 
             var dtmfDisplayLabel = new Label();
-            dtmfDisplayLabel.SetBinding(Label.TextProperty, static (InCallViewModel source) => source.DtmfDisplay);
+            dtmfDisplayLabel.SetBinding(Label.TextProperty, nameof(InCallViewModel.DtmfDisplay));
             keypadPanel.Children.Add(dtmfDisplayLabel);
 
             var keypadGrid = new Grid
@@ -52,7 +52,7 @@ namespace Welranex.Mobile.Pages
             keypadPanel.Children.Add(keypadGrid);
 
             var transferPanel = new VerticalStackLayout();
-            transferPanel.SetBinding(VisualElement.IsVisibleProperty, static (InCallViewModel source) => source.IsTransferOpen);
+            transferPanel.SetBinding(VisualElement.IsVisibleProperty, nameof(InCallViewModel.IsTransferOpen));
 
             var transferEntry = new Entry();
             transferEntry.SetBinding(Entry.TextProperty, static (InCallViewModel source) => source.TransferTarget, BindingMode.TwoWay);

@@ -190,7 +190,7 @@ public partial class PadRootPage : ContentPage
                 break;
 
             case "contacts":
-                var directory = _services.GetRequiredService<PhoneDirectoryViewModel>();
+                var directory = _services.GetRequiredService<DirectoryViewModel>();
                 var directoryView = new PhoneDirectoryView { BindingContext = directory };
                 directoryView.RowActivated += (_, row) => ShowContactDetail(row);
                 directory.LoadAsync();
@@ -237,7 +237,7 @@ public partial class PadRootPage : ContentPage
     /// sorted newest-first and rendered in the detail column without
     /// disturbing the list's selection/scroll.
     /// </summary>
-    private async void ShowContactDetail(PhoneDirectoryRow row)
+    private async void ShowContactDetail(DirectoryRow row)
     {
         // A live call keeps the detail column — a directory selection must
         // not stomp it mid-call.

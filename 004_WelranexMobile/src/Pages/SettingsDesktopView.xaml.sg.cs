@@ -55,7 +55,7 @@ public partial class SettingsDesktopView : ContentView
 		var pageRowStyle = new Style(typeof(Grid));
 		pageRowStyle.Setters.Add(new Setter { Property = Grid.ColumnDefinitionsProperty, Value = new ColumnDefinitionCollection(new ColumnDefinition(new GridLength(28)), new ColumnDefinition(GridLength.Star), new ColumnDefinition(new GridLength(16))) });
 		pageRowStyle.Setters.Add(new Setter { Property = Grid.ColumnSpacingProperty, Value = 10d });
-		pageRowStyle.Setters.Add(new Setter { Property = Layout.PaddingProperty, Value = new Thickness(12, 10) });
+		pageRowStyle.Setters.Add(new Setter { Property = Microsoft.Maui.Controls.Layout.PaddingProperty, Value = new Thickness(12, 10) });
 		Resources.Add("PageRow", pageRowStyle);
 
 		var pageRowTileStyle = new Style(typeof(Border));

@@ -296,7 +296,7 @@ public sealed class DesktopShellViewModel : ViewModelBase
         OperatorColors.Get(_session.IsConnected && _session.IsRegistered
             ? PresenceToken(_ui.OwnPresenceKey) : "OpMutedSoft");
 
-    private static string PresenceToken(string key) => key switch
+    internal static string PresenceToken(string key) => key switch
     {
         "away" => "OpWarning",
         "dnd" => "OpErrorInk",

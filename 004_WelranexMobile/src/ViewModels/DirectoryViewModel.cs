@@ -6,13 +6,19 @@ using Welranex.Mobile.Services;
 
 namespace Welranex.Mobile.ViewModels;
 
-/// <summary>One directory entry. <see cref="AvatarColor"/> is the colour of the row's avatar.</summary>
+/// <summary>
+/// One directory entry. <see cref="AvatarColor"/> is the colour of the row's avatar. Extensions
+/// carry live presence (<see cref="HasPresence"/>, dot colour <see cref="PresenceColor"/>);
+/// phonebook entries have none.
+/// </summary>
 public sealed record DirectoryRow(
     string Number,
     string DisplayName,
     string NumberText,
     string Initials,
-    Color? AvatarColor);
+    Color? AvatarColor,
+    bool HasPresence,
+    Color PresenceColor);
 
 /// <summary>A letter-grouped bucket of directory rows, the shape the directory list renders.</summary>
 public sealed class DirectoryGroup : List<DirectoryRow>
@@ -100,7 +106,8 @@ public sealed class DirectoryViewModel : ViewModelBase
             (_filterIndex is 0 or 3
                 ? _extensions.Select(c => new DirectoryRow(
                     c.Number, c.DisplayName,
-                    Format.Number(c.Number), c.Initials, OperatorColors.Avatar(c.Number)))
+                    Format.Number(c.Number), c.Initials, OperatorColors.Avatar(c.Number),
+                    true, OperatorColors.Presence(c.Presence)))
                 : Array.Empty<DirectoryRow>())
             .Concat(_phonebook
                 .Where(c => _filterIndex switch
@@ -114,7 +121,7 @@ public sealed class DirectoryViewModel : ViewModelBase
                 .Select(c => new DirectoryRow(
                     c.Number, c.DisplayName,
                     c.Company is { } co ? Format.Number(c.Number) + " · " + co : Format.Number(c.Number),
-                    c.Initials, OperatorColors.Avatar(c.Number))));
+                    c.Initials, OperatorColors.Avatar(c.Number), false, Colors.Transparent)));
 
         // Substring search over name and number (spaces in the number are ignored).
         var rowsList = rows

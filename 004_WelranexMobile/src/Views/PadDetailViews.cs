@@ -50,7 +50,7 @@ public static class PadDetailViews
     }
 
     // Contact detail.
-    public static View ContactDetail(PhoneDirectoryRow row,
+    public static View ContactDetail(DirectoryRow row,
                                      IReadOnlyList<CallHistoryItem> recent,
                                      Action<string> onCall)
     {

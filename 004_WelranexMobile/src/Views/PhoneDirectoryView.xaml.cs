@@ -8,7 +8,7 @@ public partial class PhoneDirectoryView : ContentView
     /// <summary>
     /// Raised with the tapped row.
     /// </summary>
-    public event EventHandler<PhoneDirectoryRow>? RowActivated;
+    public event EventHandler<DirectoryRow>? RowActivated;
 
     public PhoneDirectoryView()
     {
@@ -19,7 +19,7 @@ public partial class PhoneDirectoryView : ContentView
     {
         // The tapped row Grid inherits its item's BindingContext; anything else, such as a group
         // or null, is ignored.
-        if ((sender as BindableObject)?.BindingContext is PhoneDirectoryRow row)
+        if ((sender as BindableObject)?.BindingContext is DirectoryRow row)
             RowActivated?.Invoke(this, row);
     }
 }
