@@ -12,10 +12,12 @@ namespace Welranex.Mobile
         public DesktopShell()
         {
             InitializeComponent();
-            // Only the two call routes are registered here, so routes such as settings or
-            // connecting can't be navigated to under this shell.
+            // Only the call stages are registered here: sections switch inside the host page,
+            // so routes such as settings can't be navigated to under this shell. Answering goes
+            // through "connecting" before "incall".
             Routing.RegisterRoute("incall", typeof(InCallPage));
             Routing.RegisterRoute("incomingcall", typeof(IncomingCallPage));
+            Routing.RegisterRoute("connecting", typeof(ConnectingPage));
         }
     }
 }

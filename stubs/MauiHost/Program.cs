@@ -1,4 +1,5 @@
-// Part of the MAUI platform host stand-in. Minimal start for now: installs the platform layer and exits.
+// Part of the MAUI platform host stand-in: the program's start here. It installs the platform
+// layer under --data, starts the app for --idiom and runs the text screen on standard input.
 namespace MauiHost;
 
 internal static class Program
@@ -13,7 +14,9 @@ internal static class Program
         }
         data ??= Path.Combine(Path.GetTempPath(), "mauihost-" + Environment.ProcessId);
         HostPlatform.Install(data, idiom);
-        Console.WriteLine($"MauiHost platform installed: data={Path.GetFullPath(data)} idiom={idiom}");
+        var host = HostPlatform.RunOnMain(HostApp.Start);
+        Console.WriteLine($"Welranex started: data={Path.GetFullPath(data)} idiom={HostPlatform.Idiom}. Type 'help'.");
+        new HostScreen(host).Run(Console.In, Console.Out);
         return 0;
     }
 }

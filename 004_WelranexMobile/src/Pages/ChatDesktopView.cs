@@ -1,5 +1,0 @@
-namespace Welranex.Mobile.Pages;
-
-public partial class ChatDesktopView : ContentView
-{
-}

@@ -1,0 +1,206 @@
+// Part of the MAUI platform host stand-in: the text screen. It prints what the current page shows
+// (numbered) and turns commands into the touches a person would make. It holds no app logic.
+using System.Collections;
+using System.Reflection;
+using System.Text;
+using Microsoft.Maui.Controls;
+
+namespace MauiHost;
+
+public sealed class HostScreen(HostApp host)
+{
+    const string Help = "screen | tap N | type N TEXT | toggle N | pick N ITEM | back | scan TEXT | wait SECONDS | quit";
+    readonly List<(object Target, object? Item)> _numbered = [];
+    int _launchedSeen;
+    Page? _shown;
+
+    public void Run(TextReader input, TextWriter output)
+    {
+        while (input.ReadLine() is { } line)
+        {
+            var parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0) continue;
+            if (parts[0] == "quit") break;
+            try
+            {
+                output.Write(Execute(parts));
+            }
+            catch (Exception ex)
+            {
+                output.WriteLine("error: " + (ex.InnerException ?? ex));
+            }
+        }
+    }
+
+    /// <summary>Runs one command and returns what it prints.</summary>
+    public string Execute(string[] parts)
+    {
+        int N() => int.Parse(parts[1]) - 1;
+        string Rest() => parts.Length > 2 ? parts[2] : "";
+        switch (parts[0])
+        {
+            case "help": return Help + "\n";
+            case "wait":
+                Thread.Sleep(TimeSpan.FromSeconds(double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture)));
+                return Screen();
+            case "scan":
+                return (BarcodeScanning.CameraView.Scan(string.Join(' ', parts[1..])) ? "" : "no camera is showing\n") + Settle();
+            case "back":
+                HostPlatform.RunOnMain(() =>
+                {
+                    if (!host.Window.Page!.SendBackButtonPressed() && Shell.Current is { } shell)
+                        _ = shell.GoToAsync("..");
+                });
+                return Settle();
+            case "screen": return Screen();
+        }
+        var (target, item) = _numbered[N()];
+        HostPlatform.RunOnMain(() =>
+        {
+            switch (parts[0], target)
+            {
+                case ("tap", CollectionView list): list.SelectedItem = item; break;
+                case ("tap", Button button): ((IButtonController)button).SendClicked(); break;
+                case ("tap", ImageButton button): ((IButtonController)button).SendClicked(); break;
+                case ("tap", View view): Tap(view); break;
+                case ("type", InputView entry):
+                    entry.Text = Rest();
+                    if (entry is Entry e) e.SendCompleted();
+                    break;
+                case ("toggle", Switch toggle): toggle.IsToggled = !toggle.IsToggled; break;
+                case ("toggle", CheckBox check): check.IsChecked = !check.IsChecked; break;
+                case ("pick", Picker picker):
+                    picker.SelectedIndex = picker.Items.IndexOf(Rest()) is >= 0 and var i ? i
+                        : throw new ArgumentException($"'{Rest()}' is not one of: {string.Join(" | ", picker.Items)}");
+                    break;
+                default: throw new ArgumentException($"can't {parts[0]} that");
+            }
+        });
+        return Settle();
+    }
+
+    /// <summary>A touch on a view with tap gestures: the recognizer's command and its Tapped event.</summary>
+    static void Tap(View view)
+    {
+        var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
+        if (taps.Count == 0) throw new ArgumentException("that can't be tapped");
+        foreach (var tap in taps)
+        {
+            if (tap.Command?.CanExecute(tap.CommandParameter) == true) tap.Command.Execute(tap.CommandParameter);
+            typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)?
+                .Invoke(tap, [view, null]);
+        }
+    }
+
+    /// <summary>Lets the app react to a touch, then shows the screen.</summary>
+    string Settle()
+    {
+        Thread.Sleep(300);
+        return Screen();
+    }
+
+    public string Screen() => HostPlatform.RunOnMain(() =>
+    {
+        _numbered.Clear();
+        var text = new StringBuilder();
+        lock (HostPlatform.Launched)
+        {
+            foreach (var uri in HostPlatform.Launched.Skip(_launchedSeen)) text.AppendLine("(opened " + uri + ")");
+            _launchedSeen = HostPlatform.Launched.Count;
+        }
+        var root = host.Window.Page;
+        var page = root is Shell shell ? CurrentPage(shell) : root;
+        var modal = root?.Navigation.ModalStack.LastOrDefault();
+        Show(modal ?? page);
+        text.AppendLine($"== {root?.GetType().Name} {(root as Shell)?.CurrentState?.Location} | {(modal ?? page)?.GetType().Name}"
+                        + (root?.Navigation.ModalStack.Count > 0 ? $" (modal {root.Navigation.ModalStack.Count})" : ""));
+        if ((modal ?? page) is { } shown) Walk(shown, text);
+        return text.ToString();
+    });
+
+    /// <summary>The shell's page, built from its content template the way a platform would on first show.</summary>
+    static Page? CurrentPage(Shell shell)
+        => shell.CurrentPage ?? (shell.CurrentItem?.CurrentItem?.CurrentItem as IShellContentController)?.GetOrCreateContent();
+
+    /// <summary>Raises Disappearing on the page that left the screen and Appearing on the one now shown.</summary>
+    void Show(Page? page)
+    {
+        if (ReferenceEquals(page, _shown)) return;
+        static void Send(Page? p, string name)
+            => typeof(Page).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)?.Invoke(p, null);
+        if (_shown is not null) Send(_shown, "SendDisappearing");
+        _shown = page;
+        if (page is not null) Send(page, "SendAppearing");
+    }
+
+    void Walk(Element element, StringBuilder text)
+    {
+        if (element is VisualElement { IsVisible: false }) return;
+        switch (element)
+        {
+            case Label label when Text(label) is { Length: > 0 } t:
+                if (label.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) Add(text, label, null, $"link '{t}'");
+                else text.AppendLine("    " + t);
+                return;
+            case Button button: Add(text, button, null, $"button '{button.Text}'"); return;
+            case ImageButton button: Add(text, button, null, "button"); return;
+            case Entry or Editor:
+                var input = (InputView)element;
+                Add(text, input, null, $"entry '{input.Placeholder}': {(input is Entry { IsPassword: true } ? new string('*', input.Text?.Length ?? 0) : input.Text)}");
+                return;
+            case Switch toggle: Add(text, toggle, null, $"switch {(toggle.IsToggled ? "on" : "off")}"); return;
+            case CheckBox check: Add(text, check, null, $"checkbox {(check.IsChecked ? "on" : "off")}"); return;
+            case Picker picker: Add(text, picker, null, $"picker '{picker.Title}': {picker.SelectedItem} [{string.Join(" | ", picker.Items)}]"); return;
+            case ItemsView list:
+                Rows(list, list.ItemsSource, list.ItemTemplate, text);
+                return;
+            case View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
+                var inner = new StringBuilder();
+                foreach (var child in ((IVisualTreeElement)view).GetVisualChildren().OfType<Element>()) Summary(child, inner);
+                Add(text, view, null, $"tap '{inner.ToString().Trim()}'");
+                return;
+        }
+        foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()) Walk(child, text);
+    }
+
+    /// <summary>A list without a platform has no realised rows: each row is built from its template to be read.</summary>
+    void Rows(View list, IEnumerable? items, DataTemplate? template, StringBuilder text)
+    {
+        foreach (var item in items ?? Array.Empty<object>())
+        {
+            if (item is IEnumerable group and not string && template is null) continue;
+            var row = (template is DataTemplateSelector selector ? selector.SelectTemplate(item, list) : template)?.CreateContent();
+            var summary = new StringBuilder();
+            if (row is BindableObject bindable)
+            {
+                bindable.BindingContext = item;
+                if (row is Element element) { element.Parent = list; Summary(element, summary); }
+            }
+            Add(text, list, item, $"row '{(summary.Length > 0 ? summary.ToString().Trim() : item?.ToString())}'");
+            if (row is Element e) foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Buttons(child, text);
+        }
+    }
+
+    void Buttons(Element element, StringBuilder text)
+    {
+        if (element is VisualElement { IsVisible: false }) return;
+        if (element is Button button) { Add(text, button, null, $"    row button '{button.Text}'"); return; }
+        foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()) Buttons(child, text);
+    }
+
+    static void Summary(Element element, StringBuilder text)
+    {
+        if (element is VisualElement { IsVisible: false }) return;
+        if (element is Label label && Text(label) is { Length: > 0 } t) text.Append(t).Append(' ');
+        foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()) Summary(child, text);
+    }
+
+    static string Text(Label label) => label.FormattedText is { } formatted
+        ? string.Concat(formatted.Spans.Select(s => s.Text)) : label.Text ?? "";
+
+    void Add(StringBuilder text, object target, object? item, string description)
+    {
+        _numbered.Add((target, item));
+        text.AppendLine($"[{_numbered.Count}] {description}");
+    }
+}
