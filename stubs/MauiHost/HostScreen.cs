@@ -55,6 +55,11 @@ public sealed class HostScreen(HostApp host)
             case "screen": return Screen();
         }
         var (target, item) = _numbered[N()];
+        if (target is Action<string?> answer)
+        {
+            HostPlatform.RunOnMain(() => answer(parts[0] == "type" ? Rest() : null));
+            return Settle();
+        }
         HostPlatform.RunOnMain(() =>
         {
             switch (parts[0], target)
@@ -108,6 +113,12 @@ public sealed class HostScreen(HostApp host)
             foreach (var uri in HostPlatform.Launched.Skip(_launchedSeen)) text.AppendLine("(opened " + uri + ")");
             _launchedSeen = HostPlatform.Launched.Count;
         }
+        if (host.PendingDialog is { } dialog)
+        {
+            text.AppendLine("** " + dialog.Text + (dialog.TakesText ? " (type N TEXT to answer)" : ""));
+            foreach (var (label, answer) in dialog.Options) Add(text, answer, null, $"button '{label}'");
+            return text.ToString();
+        }
         var root = host.Window.Page;
         var page = root is Shell shell ? CurrentPage(shell) : root;
         var modal = root?.Navigation.ModalStack.LastOrDefault();
@@ -130,7 +141,10 @@ public sealed class HostScreen(HostApp host)
             => typeof(Page).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)?.Invoke(p, null);
         if (_shown is not null) Send(_shown, "SendDisappearing");
         _shown = page;
-        if (page is not null) Send(page, "SendAppearing");
+        if (page is null) return;
+        // A page on a platform is "platform enabled": alerts it asks for are shown from then on.
+        typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(page, true);
+        Send(page, "SendAppearing");
     }
 
     void Walk(Element element, StringBuilder text)
