@@ -151,7 +151,7 @@ public static class PbxEndpoints
         });
     }
 
-    private static List<string> CallerIds(PbxState s, PbxUser me) => [me.Extension, .. s.QueuesOf(me).Select(q => q.Number)];
+    internal static List<string> CallerIds(PbxState s, PbxUser me) => [me.Extension, .. s.QueuesOf(me).Select(q => q.Number)];
 
     /// <summary>The caller's own voicemail (call under Sync).</summary>
     private static PbxVoicemail Voicemail(PbxState s, HttpContext c, string id)

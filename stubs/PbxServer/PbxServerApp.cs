@@ -1,5 +1,6 @@
 // Part of the stand-in phone system server (stubs/PbxServer): builds and runs the HTTP side
-// (REST, sign-in pages, the chat hub) on 127.0.0.1 over one shared PbxState.
+// (REST, sign-in pages, the chat hub) and the tunnel listener with the SIP side, on 127.0.0.1 over
+// one shared PbxState.
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
@@ -15,15 +16,20 @@ namespace PbxServer;
 public sealed class PbxServerApp : IAsyncDisposable
 {
     private readonly WebApplication _web;
+    private readonly PbxTunnel _tunnel;
 
-    private PbxServerApp(WebApplication web, PbxState state, int httpPort)
+    private PbxServerApp(WebApplication web, PbxState state, int httpPort, PbxTunnel tunnel, PbxCalls calls)
     {
         _web = web;
         State = state;
         HttpPort = httpPort;
+        _tunnel = tunnel;
+        Calls = calls;
     }
 
     public PbxState State { get; }
+    /// <summary>The registrar and call routing behind the tunnel.</summary>
+    public PbxCalls Calls { get; }
     /// <summary>e.g. "http://127.0.0.1:5080", no trailing slash.</summary>
     public string BaseUrl => $"http://127.0.0.1:{HttpPort}";
     public int HttpPort { get; }
@@ -70,12 +76,17 @@ public sealed class PbxServerApp : IAsyncDisposable
         app.MapHub<ChatHub>("/hubs/chat").RequireAuthorization();
         state.Hub = app.Services.GetRequiredService<IHubContext<ChatHub>>();
 
-        // The tunnel listener (TLS on 127.0.0.1:TunnelPort with State.Certificates.Server) and the SIP
-        // side are started here later; they work on State.
-
-        await app.StartAsync();
+        var calls = new PbxCalls(state);
+        var tunnel = new PbxTunnel(state, calls);
+        tunnel.Start();
+        try { await app.StartAsync(); }
+        catch
+        {
+            await tunnel.DisposeAsync();
+            throw;
+        }
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        return new PbxServerApp(app, state, new Uri(address).Port);
+        return new PbxServerApp(app, state, new Uri(address).Port, tunnel, calls);
     }
 
     /// <summary>Completes when the host is told to stop (Ctrl+C, SIGTERM).</summary>
@@ -83,6 +94,7 @@ public sealed class PbxServerApp : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        await _tunnel.DisposeAsync();
         await _web.StopAsync();
         await _web.DisposeAsync();
         State.Certificates.Dispose();

@@ -22,6 +22,10 @@ public sealed class PbxSeed
     public bool SmsEnabled { get; set; }
     public bool RecordingEnabled { get; set; } = true;
     public int MeetNowFirstRoom { get; set; } = 5370;
+    /// <summary>How long a call rings before it goes to voicemail.</summary>
+    public int RingTimeoutSeconds { get; set; } = 20;
+    /// <summary>The longest voicemail kept; the voicemail leg hangs up then.</summary>
+    public int VoicemailMaxSeconds { get; set; } = 60;
     public List<PbxUser> Users { get; set; } = [];
     public List<PbxContactEntry> Phonebook { get; set; } = [];
     public List<PbxQueue> Queues { get; set; } = [];
