@@ -16,6 +16,7 @@ public sealed class HostScreen(HostApp host)
 
     public void Run(TextReader input, TextWriter output)
     {
+        output.Write(Screen());
         while (input.ReadLine() is { } line)
         {
             var parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
@@ -27,7 +28,7 @@ public sealed class HostScreen(HostApp host)
             }
             catch (Exception ex)
             {
-                output.WriteLine("error: " + (ex.InnerException ?? ex));
+                output.WriteLine("error: " + (ex.InnerException ?? ex).Message);
             }
         }
     }
@@ -64,7 +65,8 @@ public sealed class HostScreen(HostApp host)
         {
             switch (parts[0], target)
             {
-                case ("tap", CollectionView list): list.SelectedItem = item; break;
+                case ("tap", Row row) when TappableIn(row.View) is { } tappable: Tap(tappable); break;
+                case ("tap", Row { List: SelectableItemsView list }): list.SelectedItem = item; break;
                 case ("tap", Button button): ((IButtonController)button).SendClicked(); break;
                 case ("tap", ImageButton button): ((IButtonController)button).SendClicked(); break;
                 case ("tap", View view): Tap(view); break;
@@ -84,23 +86,42 @@ public sealed class HostScreen(HostApp host)
         return Settle();
     }
 
+    /// <summary>A list row as built for reading: touching it touches what its template made tappable.</summary>
+    sealed record Row(ItemsView List, Element? View);
+
+    static View? TappableIn(Element? element) => element switch
+    {
+        View v when v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() => v,
+        IVisualTreeElement tree => tree.GetVisualChildren().OfType<Element>().Select(TappableIn).FirstOrDefault(t => t is not null),
+        _ => null,
+    };
+
     /// <summary>A touch on a view with tap gestures: the recognizer's command and its Tapped event.</summary>
     static void Tap(View view)
     {
         var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
         if (taps.Count == 0) throw new ArgumentException("that can't be tapped");
-        foreach (var tap in taps)
-        {
-            if (tap.Command?.CanExecute(tap.CommandParameter) == true) tap.Command.Execute(tap.CommandParameter);
-            typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)?
-                .Invoke(tap, [view, null]);
-        }
+        // SendTapped runs the recognizer's command and raises Tapped, as a touch does.
+        var send = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        foreach (var tap in taps) send.Invoke(tap, [view, null]);
     }
 
-    /// <summary>Lets the app react to a touch, then shows the screen.</summary>
+    /// <summary>Lets the app react to a touch (until what is on screen stops changing, 5 s at most), then shows the screen.</summary>
     string Settle()
     {
-        Thread.Sleep(300);
+        string? last = null;
+        var until = DateTime.UtcNow.AddSeconds(5);
+        for (int still = 0; still < 2 && DateTime.UtcNow < until;)
+        {
+            Thread.Sleep(250);
+            var now = HostPlatform.RunOnMain(() =>
+            {
+                var root = host.Window.Page;
+                return $"{root?.GetHashCode()} {(root as Shell)?.CurrentState?.Location} {root?.Navigation.ModalStack.Count} {host.PendingDialog?.Text}";
+            });
+            still = now == last ? still + 1 : 0;
+            last = now;
+        }
         return Screen();
     }
 
@@ -156,8 +177,8 @@ public sealed class HostScreen(HostApp host)
                 if (label.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) Add(text, label, null, $"link '{t}'");
                 else text.AppendLine("    " + t);
                 return;
-            case Button button: Add(text, button, null, $"button '{button.Text}'"); return;
-            case ImageButton button: Add(text, button, null, "button"); return;
+            case Button button: Add(text, button, null, $"button '{(string.IsNullOrEmpty(button.Text) ? Name(button) : button.Text)}'"); return;
+            case ImageButton button: Add(text, button, null, $"button '{Name(button)}'"); return;
             case Entry or Editor:
                 var input = (InputView)element;
                 Add(text, input, null, $"entry '{input.Placeholder}': {(input is Entry { IsPassword: true } ? new string('*', input.Text?.Length ?? 0) : input.Text)}");
@@ -166,23 +187,24 @@ public sealed class HostScreen(HostApp host)
             case CheckBox check: Add(text, check, null, $"checkbox {(check.IsChecked ? "on" : "off")}"); return;
             case Picker picker: Add(text, picker, null, $"picker '{picker.Title}': {picker.SelectedItem} [{string.Join(" | ", picker.Items)}]"); return;
             case ItemsView list:
-                Rows(list, list.ItemsSource, list.ItemTemplate, text);
+                var items = list is GroupableItemsView { IsGrouped: true }
+                    ? list.ItemsSource?.Cast<IEnumerable>().SelectMany(group => group.Cast<object>()) : list.ItemsSource;
+                Rows(list, items, list.ItemTemplate, text);
                 return;
             case View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
                 var inner = new StringBuilder();
                 foreach (var child in ((IVisualTreeElement)view).GetVisualChildren().OfType<Element>()) Summary(child, inner);
-                Add(text, view, null, $"tap '{inner.ToString().Trim()}'");
+                Add(text, view, null, $"tap '{(inner.Length > 0 ? inner.ToString().Trim() : Name(view))}'");
                 return;
         }
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()) Walk(child, text);
     }
 
     /// <summary>A list without a platform has no realised rows: each row is built from its template to be read.</summary>
-    void Rows(View list, IEnumerable? items, DataTemplate? template, StringBuilder text)
+    void Rows(ItemsView list, IEnumerable? items, DataTemplate? template, StringBuilder text)
     {
         foreach (var item in items ?? Array.Empty<object>())
         {
-            if (item is IEnumerable group and not string && template is null) continue;
             var row = (template is DataTemplateSelector selector ? selector.SelectTemplate(item, list) : template)?.CreateContent();
             var summary = new StringBuilder();
             if (row is BindableObject bindable)
@@ -190,7 +212,7 @@ public sealed class HostScreen(HostApp host)
                 bindable.BindingContext = item;
                 if (row is Element element) { element.Parent = list; Summary(element, summary); }
             }
-            Add(text, list, item, $"row '{(summary.Length > 0 ? summary.ToString().Trim() : item?.ToString())}'");
+            Add(text, new Row(list, row as Element), item, $"row '{(summary.Length > 0 ? summary.ToString().Trim() : item?.ToString())}'");
             if (row is Element e) foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Buttons(child, text);
         }
     }
@@ -207,6 +229,18 @@ public sealed class HostScreen(HostApp host)
         if (element is VisualElement { IsVisible: false }) return;
         if (element is Label label && Text(label) is { Length: > 0 } t) text.Append(t).Append(' ');
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()) Summary(child, text);
+    }
+
+    /// <summary>What a control with no text of its own is called: its description, tooltip or id, or its container's.</summary>
+    static string Name(Element element)
+    {
+        for (var e = element; e is not null; e = e.Parent)
+        {
+            var name = SemanticProperties.GetDescription(e) ?? ToolTipProperties.GetText(e) as string
+                       ?? (e is VisualElement v ? v.ClassId ?? v.AutomationId : null);
+            if (!string.IsNullOrEmpty(name)) return name;
+        }
+        return "";
     }
 
     static string Text(Label label) => label.FormattedText is { } formatted

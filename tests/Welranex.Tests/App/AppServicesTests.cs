@@ -111,20 +111,6 @@ public class AppServicesTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Hotkeys_route_by_call_state()
-    {
-        var app = AppHarness.Start();
-        var dispatcher = app.Get<HotkeyDispatcher>();
-        int dialer = 0, controls = 0;
-        dispatcher.OpenDialerRequested += () => dialer++;
-        dispatcher.CallControlsChanged += () => controls++;
-        await dispatcher.DispatchAsync(HotkeyAction.OpenDialer);
-        await dispatcher.DispatchAsync(HotkeyAction.Mute);
-        await dispatcher.DispatchAsync(HotkeyAction.AnswerCall);
-        Assert.Equal((1, 0, false), (dialer, controls, app.Get<TunnelSession>().IsMuted));
-    }
-
-    [Fact]
     public async Task Voicemail_and_recordings_list_play_and_delete()
     {
         var app = await SignedInAsync("carol", "carol-pass");

@@ -1,0 +1,69 @@
+using System.Text.RegularExpressions;
+using MauiHost;
+using Welranex.Mobile.Services;
+using Welranex.Tests.Server;
+
+namespace Welranex.Tests.App;
+
+[Collection("App")]
+public class StartTests(ServerFixture server)
+{
+    /// <summary>Does what a person does on the text screen: finds the numbered element by its text and acts on it.</summary>
+    private static string Do(HostScreen screen, string command, string element, string? text = null)
+    {
+        var shown = screen.Execute(["screen"]);
+        var match = Regex.Match(shown, @"\[(\d+)\] " + Regex.Escape(element));
+        Assert.True(match.Success, $"'{element}' is not on screen:\n{shown}");
+        return screen.Execute(text is null ? [command, match.Groups[1].Value] : [command, match.Groups[1].Value, text]);
+    }
+
+    /// <summary>Looks at the screen until it shows the text, as a person waits for a page.</summary>
+    private static async Task SeesAsync(HostScreen screen, string text)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(15); !screen.Screen().Contains(text); await Task.Delay(100))
+            Assert.True(DateTime.UtcNow < until, $"never showed '{text}':\n{screen.Screen()}");
+    }
+
+    [Fact]
+    public async Task A_new_user_signs_in_from_the_start_and_reaches_a_registered_desktop_shell()
+    {
+        var app = AppHarness.Start("desktop");
+        var screen = new HostScreen(app);
+        Assert.Contains("SystemUrlPage", screen.Screen());
+        Do(screen, "type", "entry 'https://pbx.example.com'", server.BaseUrl);
+        await SeesAsync(screen, "SignInPage");
+        Do(screen, "type", "entry 'Username'", "alice");
+        Do(screen, "type", "entry 'Password'", "wrong");
+        await SeesAsync(screen, "Sign-in failed");
+        Do(screen, "type", "entry 'Password'", "alice-pass");
+
+        var session = app.Get<TunnelSession>();
+        await AppHarness.WaitUntilAsync(() => app.Window.Page is Welranex.Mobile.DesktopShell && session.IsRegistered, 30);
+        Assert.Contains("DesktopHostPage", screen.Screen());
+        Assert.Equal("201", (await app.Get<ConfigStore>().LoadAsync())!.Config.Extension);
+    }
+
+    [Fact]
+    public async Task A_phone_pairs_with_a_code_and_reconnects_after_a_restart_without_onboarding()
+    {
+        using var http = new HttpClient();
+        var page = await http.PostAsync(server.BaseUrl + "/app/authorize", new FormUrlEncodedContent(
+            new Dictionary<string, string> { ["username"] = "carol", ["password"] = "carol-pass" }));
+        var code = Regex.Match(await page.Content.ReadAsStringAsync(), "id=\"pairing-code\">(\\d+)<").Groups[1].Value;
+
+        var folder = AppHarness.NewDataFolder();
+        var app = AppHarness.Start("phone", folder);
+        var screen = new HostScreen(app);
+        Assert.Contains("QrScanPage", screen.Screen());
+        Do(screen, "tap", "link 'Enter the system address instead'");
+        Do(screen, "type", "entry 'https://pbx.example.com'", server.BaseUrl);
+        await SeesAsync(screen, "SignInPage");
+        Do(screen, "tap", "button 'Sign in with a pairing code instead'");
+        Do(screen, "type", "entry 'XXXX-XXXX-XXXX-XXXX'", code);
+        await AppHarness.WaitUntilAsync(() => app.Window.Page is Welranex.Mobile.AppShell && app.Get<TunnelSession>().IsRegistered, 30);
+
+        var again = AppHarness.Start("phone", folder);
+        Assert.Contains("DialerPage", new HostScreen(again).Screen());
+        await AppHarness.WaitUntilAsync(() => again.Get<TunnelSession>().IsRegistered, 30);
+    }
+}
