@@ -39,8 +39,10 @@ public sealed class HidDevice : IDisposable
 
 public sealed class HidBooleanControlDescription
 {
-    internal HidBooleanControlDescription()
+    public HidBooleanControlDescription(ushort reportId, ushort usageId)
     {
+        ReportId = reportId;
+        UsageId = usageId;
     }
 
     public ushort ReportId { get; }
@@ -59,7 +61,7 @@ public sealed class HidBooleanControl
 
 public sealed class HidInputReportReceivedEventArgs
 {
-    internal HidInputReportReceivedEventArgs(HidInputReport report)
+    public HidInputReportReceivedEventArgs(HidInputReport report)
     {
         Report = report;
     }
@@ -67,16 +69,21 @@ public sealed class HidInputReportReceivedEventArgs
     public HidInputReport Report { get; }
 }
 
+/// <summary>An input report: the usages whose boolean controls are on in it.</summary>
 public sealed class HidInputReport
 {
-    internal HidInputReport(ushort id)
+    private readonly ushort[] _activeUsages;
+
+    public HidInputReport(ushort id, params ushort[] activeUsages)
     {
         Id = id;
+        _activeUsages = activeUsages;
     }
 
     public ushort Id { get; }
 
-    public HidBooleanControl GetBooleanControlByDescription(HidBooleanControlDescription controlDescription) => new();
+    public HidBooleanControl GetBooleanControlByDescription(HidBooleanControlDescription controlDescription)
+        => new() { IsActive = _activeUsages.Contains(controlDescription.UsageId) };
 }
 
 public sealed class HidOutputReport

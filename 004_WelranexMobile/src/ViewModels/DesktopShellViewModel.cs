@@ -307,7 +307,7 @@ public sealed class DesktopShellViewModel : ViewModelBase
 
     // ── Shell SIP line (rail) ─────────────────────────────────────────────
     public bool IsSipReady { get; private set => Set(ref field, value); }
-    private string SipStatusShort { set => Set(ref _sipStatusShort, value); }
+    public string SipStatusShort { get => _sipStatusShort; private set => Set(ref _sipStatusShort, value); }
     private string _sipStatusShort = "OFFLINE";
 
     private void RefreshSipStatus()

@@ -167,7 +167,7 @@ public sealed class DialerViewModel : ViewModelBase
     public bool IsSipReady
     {
         get => _isSipReady;
-        private set { if (Set(ref _isSipReady, value)) OnPropertyChanged("IsSipOffline"); }
+        private set => Set(ref _isSipReady, value);
     }
 
     public string SipStatusShort

@@ -81,7 +81,7 @@ namespace Welranex.Mobile.ViewModels
                 // Set returns false when the value is unchanged, so re-selecting the current tab
                 // skips the notifications and the rebuild.
                 if (!Set(ref _filter, normalized)) return;
-                OnPropertyChanged("MissedOnly"); OnPropertyChanged("AllSelected"); Apply();
+                Apply();
             }
         }
 

@@ -164,7 +164,7 @@ public sealed class MeetViewModel : ViewModelBase
 		bool Matches(MeetingItem m) =>
 			q.Length == 0
 			|| m.Title.Contains(q, StringComparison.OrdinalIgnoreCase)
-			|| m.DialInCode.Replace(" ", "").Contains(q.Replace(" ", ""), StringComparison.OrdinalIgnoreCase);
+			|| (m.DialInCode ?? "").Replace(" ", "").Contains(q.Replace(" ", ""), StringComparison.OrdinalIgnoreCase);
 
 		// Scheduled meetings that have not wrapped up yet, soonest first. The
 		// first is Next up; the rest go in the scheduled list below.
@@ -263,7 +263,7 @@ public sealed class MeetViewModel : ViewModelBase
 		string digits = answer.Replace(" ", "");
 		// Exact match after removing spaces, unlike the substring search. Looks through all
 		// meetings, past ones included.
-		MeetingItem? match = _all.FirstOrDefault(m => m.DialInCode.Replace(" ", "") == digits);
+		MeetingItem? match = _all.FirstOrDefault(m => (m.DialInCode ?? "").Replace(" ", "") == digits);
 		if (match is null)
 		{
 			StatusText = "No meeting has that code";
