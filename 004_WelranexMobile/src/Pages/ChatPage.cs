@@ -84,6 +84,14 @@ public partial class ChatPage : ContentPage
       }
    }
 
+   /// <summary>Tapping a person in the picker opens (or starts) the direct conversation with them.</summary>
+   async void OnPickerRowTapped(object? sender, TappedEventArgs e)
+   {
+      if ((sender as BindableObject)?.BindingContext is not ChatPickerRow row) return;
+      await _vm.StartDmAsync(row);
+      ThreadView.ScrollToNewest();
+   }
+
    async void OnBackRequested(object? sender, EventArgs e)
    {
       // List view → navigate back out of this page. Thread view →
