@@ -17,14 +17,21 @@ public sealed class CallRecorder(CodecChoice codec)
 
     public DateTimeOffset Started { get; } = DateTimeOffset.UtcNow;
 
+    /// <summary>The time recorded so far: a phone that sends no audio is recorded as silence.</summary>
     public int Seconds
     {
-        get { lock (_pcm) return (int)Math.Round(_pcm.Count / 8000.0); }
+        get { lock (_pcm) return (int)Math.Round(PadToNow() / 8000.0); }
     }
 
     public bool IsEmpty
     {
-        get { lock (_pcm) return _pcm.Count == 0; }
+        get { lock (_pcm) return PadToNow() == 0; }
+    }
+
+    private int PadToNow()
+    {
+        for (long now = _clock.ElapsedMilliseconds * 8; _pcm.Count < now;) _pcm.Add(0);
+        return _pcm.Count;
     }
 
     /// <summary>Mixes one RTP packet of <paramref name="direction"/> (0 or 1) in at its time in the call.</summary>
@@ -51,6 +58,7 @@ public sealed class CallRecorder(CodecChoice codec)
     {
         lock (_pcm)
         {
+            PadToNow();
             using var ms = new MemoryStream();
             using var w = new BinaryWriter(ms);
             w.Write("RIFF"u8);
