@@ -41,6 +41,12 @@ public class StartTests(ServerFixture server)
         await AppHarness.WaitUntilAsync(() => app.Window.Page is Welranex.Mobile.DesktopShell && session.IsRegistered, 30);
         Assert.Contains("DesktopHostPage", screen.Screen());
         Assert.Equal("201", (await app.Get<ConfigStore>().LoadAsync())!.Config.Extension);
+
+        Do(screen, "tap", "button 'Settings'");
+        Do(screen, "tap", "button 'Sign out'");
+        Do(screen, "tap", "button 'Sign out'");
+        await SeesAsync(screen, "SystemUrlPage");
+        Assert.False(app.Get<ConfigStore>().HasConfig || session.IsConnected);
     }
 
     [Fact]
