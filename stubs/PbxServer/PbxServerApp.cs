@@ -45,7 +45,10 @@ public sealed class PbxServerApp : IAsyncDisposable
     public static async Task<PbxServerApp> StartAsync(string seedPath, int httpPort = 0, int tunnelPort = 0)
     {
         var seed = PbxSeed.Load(ResolveSeed(seedPath));
-        var state = new PbxState(seed, new PbxCertificates(seed.SystemName), tunnelPort == 0 ? FreeLoopbackPort() : tunnelPort);
+        // Listening before anything else, so port 0 takes a free port no one else can take first.
+        var tunnelListener = new TcpListener(IPAddress.Loopback, tunnelPort);
+        tunnelListener.Start();
+        var state = new PbxState(seed, new PbxCertificates(seed.SystemName), ((IPEndPoint)tunnelListener.LocalEndpoint).Port);
 
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
@@ -77,7 +80,7 @@ public sealed class PbxServerApp : IAsyncDisposable
         state.Hub = app.Services.GetRequiredService<IHubContext<ChatHub>>();
 
         var calls = new PbxCalls(state);
-        var tunnel = new PbxTunnel(state, calls);
+        var tunnel = new PbxTunnel(state, calls, tunnelListener);
         tunnel.Start();
         try { await app.StartAsync(); }
         catch
@@ -106,12 +109,5 @@ public sealed class PbxServerApp : IAsyncDisposable
         foreach (var candidate in new[] { Path.GetFullPath(path), Path.Combine(AppContext.BaseDirectory, path), Path.Combine(AppContext.BaseDirectory, Path.GetFileName(path)) })
             if (File.Exists(candidate)) return candidate;
         throw new FileNotFoundException("Seed file not found.", path);
-    }
-
-    private static int FreeLoopbackPort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 }

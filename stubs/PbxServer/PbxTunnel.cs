@@ -16,20 +16,17 @@ using Welranex.Tunnel.Transport;
 
 namespace PbxServer;
 
-public sealed class PbxTunnel(PbxState state, PbxCalls calls) : IAsyncDisposable
+public sealed class PbxTunnel(PbxState state, PbxCalls calls, TcpListener tcp) : IAsyncDisposable
 {
     public const int HeartbeatSeconds = 20;
     private static readonly TimeSpan HandshakeTimeout = TimeSpan.FromSeconds(15);
-    private readonly TcpListener _tcp = new(IPAddress.Loopback, state.TunnelPort);
+    private readonly TcpListener _tcp = tcp;
     private readonly CancellationTokenSource _stop = new();
     private readonly ConcurrentDictionary<Task, byte> _serving = new();
     private Task _accepting = Task.CompletedTask;
 
-    public void Start()
-    {
-        _tcp.Start();
-        _accepting = AcceptAsync();
-    }
+    /// <summary>Accepts devices on the already listening socket.</summary>
+    public void Start() => _accepting = AcceptAsync();
 
     private async Task AcceptAsync()
     {
