@@ -13,10 +13,17 @@ public static class AppHarness
 {
     public static string NewDataFolder() => Directory.CreateTempSubdirectory("welranex-test-").FullName;
 
+    /// <summary>
+    /// With a stored config the app loads it in the background to start its connection; the start
+    /// waits for that, so it never reads the next test's data folder.
+    /// </summary>
     public static HostApp Start(string idiom = "desktop", string? data = null)
     {
         HostPlatform.Install(data ?? NewDataFolder(), idiom);
-        return HostPlatform.RunOnMain(HostApp.Start);
+        var app = HostPlatform.RunOnMain(HostApp.Start);
+        if (app.Get<Welranex.Mobile.Services.ConfigStore>().HasConfig)
+            WaitUntilAsync(() => app.Get<Welranex.Mobile.Services.TunnelReconnectSupervisor>().IsSupervising).GetAwaiter().GetResult();
+        return app;
     }
 
     public static T Get<T>(this HostApp app) where T : notnull => app.Services.GetRequiredService<T>();
