@@ -49,13 +49,29 @@ public class StartTests(ServerFixture server)
         Assert.False(app.Get<ConfigStore>().HasConfig || session.IsConnected);
     }
 
-    [Fact]
-    public async Task A_phone_pairs_with_a_code_and_reconnects_after_a_restart_without_onboarding()
+    /// <summary>A one-time pairing code from the system's authorize page, as its user would get one.</summary>
+    private async Task<string> PairingCodeAsync(string user, string password)
     {
         using var http = new HttpClient();
         var page = await http.PostAsync(server.BaseUrl + "/app/authorize", new FormUrlEncodedContent(
-            new Dictionary<string, string> { ["username"] = "carol", ["password"] = "carol-pass" }));
-        var code = Regex.Match(await page.Content.ReadAsStringAsync(), "id=\"pairing-code\">(\\d+)<").Groups[1].Value;
+            new Dictionary<string, string> { ["username"] = user, ["password"] = password }));
+        return Regex.Match(await page.Content.ReadAsStringAsync(), "id=\"pairing-code\">(\\d+)<").Groups[1].Value;
+    }
+
+    [Fact]
+    public async Task A_phone_pairs_by_scanning_the_pairing_link()
+    {
+        var app = AppHarness.Start("tablet");
+        var screen = new HostScreen(app);
+        Assert.Contains("QrScanPage", screen.Screen());
+        screen.Execute(["scan", $"{server.BaseUrl}/api/provision/{await PairingCodeAsync("alice", "alice-pass")}"]);
+        await AppHarness.WaitUntilAsync(() => app.Window.Page is Welranex.Mobile.PadShell && app.Get<TunnelSession>().IsRegistered, 30);
+    }
+
+    [Fact]
+    public async Task A_phone_pairs_with_a_code_and_reconnects_after_a_restart_without_onboarding()
+    {
+        var code = await PairingCodeAsync("carol", "carol-pass");
 
         var folder = AppHarness.NewDataFolder();
         var app = AppHarness.Start("phone", folder);
