@@ -580,8 +580,8 @@ public sealed class TunnelSession : IAsyncDisposable
             leg.Silent = true;
             EndLeg(leg, null);
             if (_main is { } main) main.Name = "Conference";
-            RaiseConsult(ConsultState.None, null);
             await ResumeMainAsync().ConfigureAwait(false);
+            RaiseConsult(ConsultState.None, null);
             return;
         }
         bool consult = ReferenceEquals(leg, _consult);

@@ -78,6 +78,7 @@ public sealed partial class InCallViewModel : ViewModelBase
                     break;
                 case CallState.Answered:
                     _stageAnswered = true;
+                    SyncCallControls(); // a resumed call (consult closed) is live again
                     NotifyStageState();
                     StartTimerLoop();
                     break;
@@ -127,11 +128,14 @@ public sealed partial class InCallViewModel : ViewModelBase
                     IsConsultOpen = false;
                     ConsultAnswered = false;
                     // the remote party changed (e.g. a merge turned the call into a conference): show it
-                    if (!string.IsNullOrEmpty(_session.RemotePartyNumber) && _session.RemotePartyNumber != Number)
+                    var conference = _session.RemotePartyName == "Conference";
+                    if (!string.IsNullOrEmpty(_session.RemotePartyNumber) && (_session.RemotePartyNumber != Number || conference != _isConference))
                     {
                         // _isConference must be set before Number, because the Number setter
-                        // raises DisplayName and Initials, and both read _isConference.
-                        _isConference = _session.RemotePartyName == "Conference";
+                        // raises DisplayName and Initials, and both read _isConference. A merge
+                        // keeps the number, so it is cleared first for the setter to run.
+                        _isConference = conference;
+                        _number = string.Empty;
                         Number = _session.RemotePartyNumber;
                     }
                     SyncCallControls();

@@ -43,6 +43,29 @@ public class TransferTests(ServerFixture server) : IClassFixture<ServerFixture>
     }
 
     [Fact]
+    public async Task Merging_a_consult_call_makes_a_live_conference_of_the_main_leg()
+    {
+        await using var alice = await Phone.ConnectAsync(server, "alice", "alice-pass");
+        await using var bob = await Phone.ConnectAsync(server, "bob", "bob-pass", "246810");
+        await using var carol = await Phone.ConnectAsync(server, "carol", "carol-pass");
+        await alice.CallAsync(bob, "202");
+        var ringing = carol.Incoming();
+        var consult = bob.Session.StartConsultAsync("203");
+        await ringing;
+        await carol.Session.AnswerAsync();
+        Assert.True(await consult.WaitAsync(Phone.Wait));
+
+        // What the in-call screen reads when the session reports the consult closed.
+        var closed = new TaskCompletionSource<(string?, bool)>();
+        bob.Session.ConsultStateChanged += (_, _) => closed.TrySetResult((bob.Session.RemotePartyName, bob.Session.IsOnHold));
+        bob.Session.ExpectMerge();
+        Assert.True((await new PbxApiClient().MergeCallsAsync(server.BaseUrl, bob.Token)).Value!.Merged);
+        Assert.Equal(("Conference", false), await closed.Task.WaitAsync(Phone.Wait));
+        Assert.False(alice.Session.IsOnHold);
+        await Task.WhenAll(alice.Hear(20), carol.Hear(20), bob.Hear(20));
+    }
+
+    [Fact]
     public async Task A_declined_call_leaves_a_voicemail_that_lists_and_plays()
     {
         await using var alice = await Phone.ConnectAsync(server, "alice", "alice-pass");
