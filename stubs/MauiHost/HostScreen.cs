@@ -9,7 +9,7 @@ namespace MauiHost;
 
 public sealed class HostScreen(HostApp host)
 {
-    const string Help = "screen | tap N | type N TEXT | toggle N | pick N ITEM | back | scan TEXT | wait SECONDS | quit";
+    const string Help = "screen | tap N | type N TEXT | toggle N | pick N ITEM | set N VALUE | back | scan TEXT | wait SECONDS | quit";
     readonly List<(object Target, object? Item)> _numbered = [];
     int _launchedSeen;
     Page? _shown;
@@ -65,6 +65,7 @@ public sealed class HostScreen(HostApp host)
         {
             switch (parts[0], target)
             {
+                case ("tap", ShellSection tab): ((IShellItemController)tab.Parent).ProposeSection(tab); break;
                 case ("tap", Row row) when TappableIn(row.View) is { } tappable: Tap(tappable); break;
                 case ("tap", Row { List: SelectableItemsView list }): list.SelectedItem = item; break;
                 case ("tap", Button button): ((IButtonController)button).SendClicked(); break;
@@ -80,6 +81,7 @@ public sealed class HostScreen(HostApp host)
                     picker.SelectedIndex = picker.Items.IndexOf(Rest()) is >= 0 and var i ? i
                         : throw new ArgumentException($"'{Rest()}' is not one of: {string.Join(" | ", picker.Items)}");
                     break;
+                case ("set", Slider slider): slider.Value = double.Parse(Rest(), System.Globalization.CultureInfo.InvariantCulture); break;
                 default: throw new ArgumentException($"can't {parts[0]} that");
             }
         });
@@ -147,6 +149,9 @@ public sealed class HostScreen(HostApp host)
         text.AppendLine($"== {root?.GetType().Name} {(root as Shell)?.CurrentState?.Location} | {(modal ?? page)?.GetType().Name}"
                         + (root?.Navigation.ModalStack.Count > 0 ? $" (modal {root.Navigation.ModalStack.Count})" : ""));
         if ((modal ?? page) is { } shown) Walk(shown, text);
+        // The shell's tab bar, as the platform draws it under a page that shows it.
+        if (modal is null && root is Shell { CurrentItem: { Items.Count: > 1 } tabs } && page is not null && Shell.GetTabBarIsVisible(page))
+            foreach (var tab in tabs.Items) Add(text, tab, null, $"tab '{tab.Title}'{(tab == tabs.CurrentItem ? " (shown)" : "")}");
         return text.ToString();
     });
 
@@ -186,12 +191,18 @@ public sealed class HostScreen(HostApp host)
             case Switch toggle: Add(text, toggle, null, $"switch {(toggle.IsToggled ? "on" : "off")}"); return;
             case CheckBox check: Add(text, check, null, $"checkbox {(check.IsChecked ? "on" : "off")}"); return;
             case Picker picker: Add(text, picker, null, $"picker '{picker.Title}': {picker.SelectedItem} [{string.Join(" | ", picker.Items)}]"); return;
+            case Slider slider: Add(text, slider, null, $"slider '{Name(slider)}': {slider.Value:0.#} [{slider.Minimum:0.#}..{slider.Maximum:0.#}]"); return;
             case ItemsView list:
                 var items = list is GroupableItemsView { IsGrouped: true }
                     ? list.ItemsSource?.Cast<IEnumerable>().SelectMany(group => group.Cast<object>()) : list.ItemsSource;
+                var structured = list as StructuredItemsView;
+                HeaderOrFooter(list, structured?.Header, structured?.HeaderTemplate, text);
                 Rows(list, items, list.ItemTemplate, text);
+                HeaderOrFooter(list, structured?.Footer, structured?.FooterTemplate, text);
                 return;
             case View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
+                // A tappable container that holds controls is listed, then its controls each on their own.
+                if (HoldsControls(view)) { Add(text, view, null, $"tap '{Name(view)}' (around what follows)"); break; }
                 var inner = new StringBuilder();
                 foreach (var child in ((IVisualTreeElement)view).GetVisualChildren().OfType<Element>()) Summary(child, inner);
                 Add(text, view, null, $"tap '{(inner.Length > 0 ? inner.ToString().Trim() : Name(view))}'");
@@ -217,10 +228,30 @@ public sealed class HostScreen(HostApp host)
         }
     }
 
+    /// <summary>A list's header or footer: a view as it is, or one built from its template for the data given.</summary>
+    void HeaderOrFooter(ItemsView list, object? part, DataTemplate? template, StringBuilder text)
+    {
+        var view = part as Element;
+        // The platform's list makes a header or footer view its logical child: it takes the list's binding context.
+        if (view is { Parent: null }) list.AddLogicalChild(view);
+        if (view is null && template?.CreateContent() is Element built)
+        {
+            (view = built).BindingContext = part ?? list.BindingContext;
+            view.Parent = list;
+        }
+        if (view is not null) Walk(view, text);
+        else if (part is not null) text.AppendLine("    " + part);
+    }
+
+    static bool HoldsControls(Element element) => ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>().Any(child
+        => child is not VisualElement { IsVisible: false }
+           && (child is Button or ImageButton or InputView or Switch or CheckBox or Picker or Slider or ItemsView
+               || child is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || HoldsControls(child)));
+
     void Buttons(Element element, StringBuilder text)
     {
         if (element is VisualElement { IsVisible: false }) return;
-        if (element is Button button) { Add(text, button, null, $"    row button '{button.Text}'"); return; }
+        if (element is Button button) { Add(text, button, null, $"    row button '{(string.IsNullOrEmpty(button.Text) ? Name(button) : button.Text)}'"); return; }
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()) Buttons(child, text);
     }
 

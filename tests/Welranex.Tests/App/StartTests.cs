@@ -88,4 +88,40 @@ public class StartTests(ServerFixture server)
         Assert.Contains("DialerPage", new HostScreen(again).Screen());
         await AppHarness.WaitUntilAsync(() => again.Get<TunnelSession>().IsRegistered, 30);
     }
+
+    /// <summary>The app started on a stored config, as after a sign-in, on its text screen.</summary>
+    private async Task<HostScreen> SignedInAsync(string idiom)
+    {
+        var folder = AppHarness.NewDataFolder();
+        HostPlatform.Install(folder, idiom);
+        await new ConfigStore().SaveAsync(await server.EnrolAsync("alice", "alice-pass"), server.BaseUrl);
+        return new HostScreen(AppHarness.Start(idiom, folder));
+    }
+
+    [Fact]
+    public async Task The_phone_tab_bar_opens_the_tapped_tab()
+    {
+        var screen = await SignedInAsync("phone");
+        Assert.Contains("tab 'Dialer' (shown)", screen.Screen());
+        Assert.Contains("| HistoryPage", Do(screen, "tap", "tab 'History'"));
+        await SeesAsync(screen, "tap 'Missed'");
+    }
+
+    [Fact]
+    public async Task A_control_inside_a_tappable_popover_is_reached()
+    {
+        var screen = await SignedInAsync("desktop");
+        Do(screen, "tap", "button 'Meet and recordings'");
+        Do(screen, "tap", "button 'Meet'");
+        await SeesAsync(screen, "Weekly planning");
+    }
+
+    [Fact]
+    public async Task A_list_footer_button_is_reached()
+    {
+        var screen = await SignedInAsync("desktop");
+        Do(screen, "tap", "button 'Chat'");
+        Do(screen, "tap", "button 'Browse channels'");
+        await SeesAsync(screen, "row 'Support desk");
+    }
 }
