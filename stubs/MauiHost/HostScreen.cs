@@ -202,7 +202,7 @@ public sealed class HostScreen(HostApp host)
                 return;
             case View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
                 // A tappable container that holds controls is listed, then its controls each on their own.
-                if (HoldsControls(view)) { Add(text, view, null, $"tap '{Name(view)}' (around what follows)"); break; }
+                if (HoldsControls(view)) { Add(text, view, null, $"tap {(Name(view) is { Length: > 0 } name ? $"'{name}' " : "")}(around what follows)"); break; }
                 var inner = new StringBuilder();
                 foreach (var child in ((IVisualTreeElement)view).GetVisualChildren().OfType<Element>()) Summary(child, inner);
                 Add(text, view, null, $"tap '{(inner.Length > 0 ? inner.ToString().Trim() : Name(view))}'");

@@ -122,12 +122,12 @@ public static class PbxEndpoints
         api.MapGet("/meetings", (HttpContext c, PbxState s) =>
         {
             var me = s.Me(c);
-            lock (s.Sync) return s.Meetings.Select(m => m.ToEntry(me)).ToList();
+            lock (s.Sync) return s.Meetings.Select(m => m.ToEntry(me, WebAddress(c))).ToList();
         });
         api.MapPost("/meetings/meet-now", (HttpContext c, PbxState s) =>
         {
             var me = s.Me(c);
-            return s.MeetNow(me).ToEntry(me);
+            return s.MeetNow(me).ToEntry(me, WebAddress(c));
         });
         api.MapGet("/me", (HttpContext c, PbxState s) =>
         {
@@ -161,6 +161,9 @@ public static class PbxEndpoints
     }
 
     /// <summary>The caller's own recording (call under Sync).</summary>
+    /// <summary>The address the caller reached the system at.</summary>
+    private static string WebAddress(HttpContext c) => $"{c.Request.Scheme}://{c.Request.Host}";
+
     private static PbxRecording Recording(PbxState s, HttpContext c, int id)
     {
         var me = s.Me(c);

@@ -98,10 +98,12 @@ public sealed class PbxMeeting
     public string JoinUrl { get; set; } = "";
     public string? OwnerExtension { get; set; }
 
-    public PbxMeetingEntry ToEntry(PbxUser me) => new()
+    /// <summary>The entry for <paramref name="me"/>; without a join link of its own, the meeting's page on the system's web address.</summary>
+    public PbxMeetingEntry ToEntry(PbxUser me, string baseUrl) => new()
     {
         Id = Id, Title = Title, Kind = Kind, ScheduledAtUtc = ScheduledAtUtc, DurationMinutes = DurationMinutes,
-        DialInCode = DialInCode, JoinUrl = JoinUrl, DialTarget = DialInCode, Mine = OwnerExtension == me.Extension,
+        DialInCode = DialInCode, JoinUrl = JoinUrl is { Length: > 0 } url ? url : $"{baseUrl}/meet/{DialInCode}",
+        DialTarget = DialInCode, Mine = OwnerExtension == me.Extension,
     };
 }
 
