@@ -196,9 +196,9 @@ public sealed class HostScreen(HostApp host)
                 var items = list is GroupableItemsView { IsGrouped: true }
                     ? list.ItemsSource?.Cast<IEnumerable>().SelectMany(group => group.Cast<object>()) : list.ItemsSource;
                 var structured = list as StructuredItemsView;
-                HeaderOrFooter(list, structured?.Header, structured?.HeaderTemplate, text);
+                HeaderOrFooter(list, structured?.Header, text);
                 Rows(list, items, list.ItemTemplate, text);
-                HeaderOrFooter(list, structured?.Footer, structured?.FooterTemplate, text);
+                HeaderOrFooter(list, structured?.Footer, text);
                 return;
             case View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
                 // A tappable container that holds controls is listed, then its controls each on their own.
@@ -228,19 +228,12 @@ public sealed class HostScreen(HostApp host)
         }
     }
 
-    /// <summary>A list's header or footer: a view as it is, or one built from its template for the data given.</summary>
-    void HeaderOrFooter(ItemsView list, object? part, DataTemplate? template, StringBuilder text)
+    /// <summary>A list's header or footer view: the platform's list makes it its logical child, so it takes the list's binding context.</summary>
+    void HeaderOrFooter(ItemsView list, object? part, StringBuilder text)
     {
-        var view = part as Element;
-        // The platform's list makes a header or footer view its logical child: it takes the list's binding context.
-        if (view is { Parent: null }) list.AddLogicalChild(view);
-        if (view is null && template?.CreateContent() is Element built)
-        {
-            (view = built).BindingContext = part ?? list.BindingContext;
-            view.Parent = list;
-        }
-        if (view is not null) Walk(view, text);
-        else if (part is not null) text.AppendLine("    " + part);
+        if (part is not Element view) return;
+        if (view.Parent is null) list.AddLogicalChild(view);
+        Walk(view, text);
     }
 
     static bool HoldsControls(Element element) => ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>().Any(child

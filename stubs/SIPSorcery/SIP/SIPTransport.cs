@@ -180,14 +180,9 @@ public sealed class SIPTransport : IDisposable
     /// <summary>RFC 3261 17.1.1.3: the ACK for a non-2xx final response belongs to the INVITE transaction.</summary>
     private Task<SocketError> AckFailureAsync(SIPRequest invite, SIPResponse resp)
     {
-        var ack = new SIPRequest(SIPMethodsEnum.ACK, invite.URI);
+        var ack = SIPRequest.GetRequest(SIPMethodsEnum.ACK, invite.URI, resp.Header.To!, invite.Header.From!,
+            invite.Header.CallId, invite.Header.CSeq);
         ack.Header.Vias.Add(invite.Header.Vias[0]);
-        ack.Header.MaxForwards = 70;
-        ack.Header.From = invite.Header.From;
-        ack.Header.To = resp.Header.To;
-        ack.Header.CallId = invite.Header.CallId;
-        ack.Header.CSeq = invite.Header.CSeq;
-        ack.Header.CSeqMethod = SIPMethodsEnum.ACK;
         return SendAsync(ack);
     }
 

@@ -22,6 +22,16 @@ public class TransferTests(ServerFixture server) : IClassFixture<ServerFixture>
         await Task.WhenAll(alice.Hear(20), carol.Hear(20));
     }
 
+    /// <summary>Bob, in a call from Alice, consults Carol (203), who answers.</summary>
+    private static async Task ConsultCarolAsync(Phone bob, Phone carol)
+    {
+        var ringing = carol.Incoming();
+        var consult = bob.Session.StartConsultAsync("203");
+        Assert.Equal("202", (await ringing).Number);
+        await carol.Session.AnswerAsync();
+        Assert.True(await consult.WaitAsync(Phone.Wait));
+    }
+
     [Fact]
     public async Task A_consult_call_then_completed_transfer_joins_the_held_caller_and_the_target()
     {
@@ -30,11 +40,7 @@ public class TransferTests(ServerFixture server) : IClassFixture<ServerFixture>
         await using var carol = await Phone.ConnectAsync(server, "carol", "carol-pass");
         await alice.CallAsync(bob, "202");
 
-        var ringing = carol.Incoming();
-        var consult = bob.Session.StartConsultAsync("203");
-        Assert.Equal("202", (await ringing).Number);
-        await carol.Session.AnswerAsync();
-        Assert.True(await consult.WaitAsync(Phone.Wait));
+        await ConsultCarolAsync(bob, carol);
         Assert.True(alice.Session.IsOnHold);
 
         Assert.True(await bob.Session.CompleteAttendedTransferAsync());
@@ -49,11 +55,7 @@ public class TransferTests(ServerFixture server) : IClassFixture<ServerFixture>
         await using var bob = await Phone.ConnectAsync(server, "bob", "bob-pass", "246810");
         await using var carol = await Phone.ConnectAsync(server, "carol", "carol-pass");
         await alice.CallAsync(bob, "202");
-        var ringing = carol.Incoming();
-        var consult = bob.Session.StartConsultAsync("203");
-        await ringing;
-        await carol.Session.AnswerAsync();
-        Assert.True(await consult.WaitAsync(Phone.Wait));
+        await ConsultCarolAsync(bob, carol);
 
         // What the in-call screen reads when the session reports the consult closed.
         var closed = new TaskCompletionSource<(string?, bool)>();

@@ -402,14 +402,9 @@ public sealed class SIPUserAgent : IDisposable
     private async Task CancelAsync(CancellationToken ct)
     {
         var invite = _invite!;
-        var cancel = new SIPRequest(SIPMethodsEnum.CANCEL, invite.URI);
+        var cancel = SIPRequest.GetRequest(SIPMethodsEnum.CANCEL, invite.URI, invite.Header.To!, invite.Header.From!,
+            invite.Header.CallId, invite.Header.CSeq);
         cancel.Header.Vias.Add(invite.Header.Vias[0]);
-        cancel.Header.MaxForwards = 70;
-        cancel.Header.From = invite.Header.From;
-        cancel.Header.To = invite.Header.To;
-        cancel.Header.CallId = invite.Header.CallId;
-        cancel.Header.CSeq = invite.Header.CSeq;
-        cancel.Header.CSeqMethod = SIPMethodsEnum.CANCEL;
         var resp = await _transport.SendTransactionAsync(cancel, null, ct).ConfigureAwait(false);
         // No INVITE transaction left to cancel at the far end: stop waiting for its answer.
         if (!resp.IsSuccess) _transport.TerminateTransaction(invite, 487, "Request Terminated");
