@@ -1,5 +1,6 @@
 // Part of the stand-in phone system server (stubs/PbxServer): the chat and SMS REST surface under
-// /api/app/chat/ that ChatApiClient calls, plus attachment upload and the live-call baseline.
+// /api/app/chat/ that ChatApiClient calls, plus attachment upload, the live-call baseline and the
+// carrier's inbound SMS route.
 using Welranex.Mobile.Services;
 
 namespace PbxServer;
@@ -62,4 +63,19 @@ public static class ChatEndpoints
             return Results.NoContent();
         });
     }
+
+    /// <summary>
+    /// The carrier's inbound delivery, unauthenticated as a carrier calls it (the server listens on
+    /// 127.0.0.1 only): POST /carrier/sms with form fields from, to (a user's SMS number or
+    /// extension) and body. A sender in the phonebook gets its name.
+    /// </summary>
+    public static void MapSmsCarrier(this WebApplication app)
+        => app.MapPost("/carrier/sms", async (HttpContext c, PbxState s) =>
+        {
+            var form = await c.Request.ReadFormAsync();
+            string from = form["from"].ToString(), to = form["to"].ToString();
+            var user = s.Users.FirstOrDefault(u => u.SmsNumber == to || u.Extension == to) ?? throw new ApiError(404, "No such SMS number.");
+            var thread = await s.ReceiveSmsAsync(user.Extension, from, form["body"].ToString(), s.Phonebook.FirstOrDefault(p => p.Number == from)?.DisplayName);
+            return new { ConversationId = thread.Id };
+        });
 }

@@ -73,6 +73,7 @@ public sealed class PbxServerApp : IAsyncDisposable
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapAuth();
+        app.MapSmsCarrier();
         var api = app.MapGroup("/api/app").RequireAuthorization();
         api.MapPbx();
         api.MapChat();

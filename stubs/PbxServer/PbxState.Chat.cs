@@ -304,7 +304,7 @@ public sealed partial class PbxState
                 .OrderByDescending(t => t.Messages.Count > 0 ? t.Messages[^1].SentAt : DateTime.MinValue)
                 .Select(t => new SmsConversationEntry
                 {
-                    Id = t.Id, ExternalNumber = t.ExternalNumber, DidNumber = t.DidNumber, DisplayName = t.DisplayName,
+                    Id = t.Id, ExternalNumber = t.ExternalNumber, DidNumber = t.DidNumber, DisplayName = t.DisplayName ?? "",
                     LastMessagePreview = t.Messages.Count > 0 ? Preview(t.Messages[^1]) : null,
                     LastMessageAt = t.Messages.Count > 0 ? t.Messages[^1].SentAt : default, UnreadCount = t.Unread,
                 }).ToList();
@@ -342,7 +342,7 @@ public sealed partial class PbxState
         lock (Sync) SmsThreadOf(me, id).Unread = 0;
     }
 
-    /// <summary>An inbound SMS for <paramref name="extension"/> (for tests and the later carrier side).</summary>
+    /// <summary>An inbound SMS for <paramref name="extension"/>, as the carrier route delivers it.</summary>
     public async Task<SmsThread> ReceiveSmsAsync(string extension, string externalNumber, string body, string? displayName = null)
     {
         if (!Seed.SmsEnabled) throw new ApiError(403, "SMS is not enabled on this system.");

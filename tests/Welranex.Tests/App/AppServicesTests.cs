@@ -71,12 +71,12 @@ public class AppServicesTests(ServerFixture server)
         var app = await SignedInAsync("alice", "alice-pass");
         var chat = app.Get<ChatStore>();
         var dm = (await chat.EnsureDmAsync("202"))!.Value;
+        Assert.True((await chat.SendAsync(dm, "hello bob")).Sent);
         await chat.EnsureLiveAsync();
         Assert.Contains(chat.Conversations, c => c.Id == dm);
         var received = new TaskCompletionSource<ChatLiveMessage>();
         chat.MessagePosted += m => { if (m.FromExtension == "202") received.TrySetResult(m); };
 
-        Assert.True((await chat.SendAsync(dm, "hello bob")).Sent);
         var bob = (await server.EnrolAsync("bob", "bob-pass", "246810")).ApiToken!;
         await using var bobLive = new ChatLiveConnection();
         await bobLive.ConnectAsync(server.BaseUrl, bob);
@@ -84,6 +84,27 @@ public class AppServicesTests(ServerFixture server)
         Assert.Contains((await new ChatApiClient().GetMessagesAsync(server.BaseUrl, bob, dm)).Value!, m => m.Body == "hello bob");
         await bobLive.SendMessageAsync(dm, "hi alice");
         Assert.Equal("hi alice", (await received.Task.WaitAsync(TimeSpan.FromSeconds(10))).Body);
+    }
+
+    [Fact]
+    public async Task An_inbound_text_is_listed_as_an_SMS_thread_and_a_reply_is_sent()
+    {
+        var app = await SignedInAsync("bob", "bob-pass", "246810");
+        using var http = new HttpClient();
+        var text = new FormUrlEncodedContent(new Dictionary<string, string> { ["from"] = "+15550100", ["to"] = "+15550202", ["body"] = "Your order shipped" });
+        (await http.PostAsync(server.BaseUrl + "/carrier/sms", text)).EnsureSuccessStatusCode();
+
+        var chat = HostPlatform.RunOnMain(() => app.Get<ChatViewModel>());
+        await HostPlatform.RunOnMainAsync(() => { chat.Attach(); return chat.LoadAsync(); });
+        await AppHarness.WaitUntilAsync(() => chat.Conversations.Any(r => r.IsSms));
+        var row = HostPlatform.RunOnMain(() => chat.Conversations.Single(r => r.IsSms));
+        Assert.Equal(("Northwind Supplies", "Your order shipped", true), (row.Title, row.Snippet, row.HasUnread));
+
+        await HostPlatform.RunOnMainAsync(() => chat.OpenConversationAsync(row));
+        Assert.Equal("Your order shipped", Assert.Single(chat.Messages).Body);
+        chat.ComposerText = "Thanks!";
+        HostPlatform.RunOnMain(() => chat.SendCommand.Execute(null));
+        await AppHarness.WaitUntilAsync(() => chat.Messages.Any(m => m is { Mine: true, Body: "Thanks!", SmsStatusText: "sent" }));
     }
 
     [Fact]
