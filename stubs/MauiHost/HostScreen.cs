@@ -93,6 +93,7 @@ public sealed class HostScreen(HostApp host)
 
     static View? TappableIn(Element? element) => element switch
     {
+        VisualElement { IsVisible: false } => null,
         View v when v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() => v,
         IVisualTreeElement tree => tree.GetVisualChildren().OfType<Element>().Select(TappableIn).FirstOrDefault(t => t is not null),
         _ => null,
@@ -224,7 +225,7 @@ public sealed class HostScreen(HostApp host)
                 if (row is Element element) { element.Parent = list; Summary(element, summary); }
             }
             Add(text, new Row(list, row as Element), item, $"row '{(summary.Length > 0 ? summary.ToString().Trim() : item?.ToString())}'");
-            if (row is Element e) foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Buttons(child, text);
+            if (row is Element e) foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Buttons(child, TappableIn(e), text);
         }
     }
 
@@ -241,11 +242,18 @@ public sealed class HostScreen(HostApp host)
            && (child is Button or ImageButton or InputView or Switch or CheckBox or Picker or Slider or ItemsView
                || child is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || HoldsControls(child)));
 
-    void Buttons(Element element, StringBuilder text)
+    /// <summary>A row's buttons, and each tappable part of it other than the one a tap on the row reaches.</summary>
+    void Buttons(Element element, View? rowTap, StringBuilder text)
     {
         if (element is VisualElement { IsVisible: false }) return;
         if (element is Button button) { Add(text, button, null, $"    row button '{(string.IsNullOrEmpty(button.Text) ? Name(button) : button.Text)}'"); return; }
-        foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()) Buttons(child, text);
+        if (element is View view && view != rowTap && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+        {
+            var inner = new StringBuilder();
+            Summary(view, inner);
+            Add(text, view, null, $"    row tap '{(inner.Length > 0 ? inner.ToString().Trim() : Name(view))}'");
+        }
+        foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()) Buttons(child, rowTap, text);
     }
 
     static void Summary(Element element, StringBuilder text)

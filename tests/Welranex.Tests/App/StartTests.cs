@@ -124,4 +124,17 @@ public class StartTests(ServerFixture server)
         Do(screen, "tap", "button 'Browse channels'");
         await SeesAsync(screen, "row 'Support desk");
     }
+
+    [Fact]
+    public async Task A_tappable_part_of_a_list_row_is_reached()
+    {
+        var voicemail = server.App.State.AddVoicemail("201", "202", "Bob Brennan", new byte[44], 5);
+        var screen = await SignedInAsync("phone");
+        Do(screen, "tap", "tab 'Voicemail'");
+        await SeesAsync(screen, "row 'Bob Brennan");
+        Do(screen, "tap", "row 'Bob Brennan");
+        Do(screen, "tap", "    row tap 'Save'");
+        await SeesAsync(screen, "row tap 'Unsave'");
+        Assert.True(voicemail.Saved);
+    }
 }
