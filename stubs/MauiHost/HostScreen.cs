@@ -204,9 +204,7 @@ public sealed class HostScreen(HostApp host)
             case View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
                 // A tappable container that holds controls is listed, then its controls each on their own.
                 if (HoldsControls(view)) { Add(text, view, null, $"tap {(Name(view) is { Length: > 0 } name ? $"'{name}' " : "")}(around what follows)"); break; }
-                var inner = new StringBuilder();
-                foreach (var child in ((IVisualTreeElement)view).GetVisualChildren().OfType<Element>()) Summary(child, inner);
-                Add(text, view, null, $"tap '{(inner.Length > 0 ? inner.ToString().Trim() : Name(view))}'");
+                Add(text, view, null, $"tap '{TapName(view)}'");
                 return;
         }
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()) Walk(child, text);
@@ -248,11 +246,7 @@ public sealed class HostScreen(HostApp host)
         if (element is VisualElement { IsVisible: false }) return;
         if (element is Button button) { Add(text, button, null, $"    row button '{(string.IsNullOrEmpty(button.Text) ? Name(button) : button.Text)}'"); return; }
         if (element is View view && view != rowTap && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
-        {
-            var inner = new StringBuilder();
-            Summary(view, inner);
-            Add(text, view, null, $"    row tap '{(inner.Length > 0 ? inner.ToString().Trim() : Name(view))}'");
-        }
+            Add(text, view, null, $"    row tap '{TapName(view)}'");
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()) Buttons(child, rowTap, text);
     }
 
@@ -261,6 +255,14 @@ public sealed class HostScreen(HostApp host)
         if (element is VisualElement { IsVisible: false }) return;
         if (element is Label label && Text(label) is { Length: > 0 } t) text.Append(t).Append(' ');
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()) Summary(child, text);
+    }
+
+    /// <summary>A tappable view is called by the text it shows, else by its name.</summary>
+    static string TapName(View view)
+    {
+        var inner = new StringBuilder();
+        Summary(view, inner);
+        return inner.Length > 0 ? inner.ToString().Trim() : Name(view);
     }
 
     /// <summary>What a control with no text of its own is called: its description, tooltip or id, or its container's.</summary>
