@@ -161,7 +161,7 @@ public sealed partial class PbxState
         AttachmentSize = m.Attachment?.Bytes.LongLength, SmsStatus = m.SmsStatus,
     };
 
-    /// <summary>Newest first. Own messages read as read once another member has read them.</summary>
+    /// <summary>A page counted back from the newest message, oldest first. Own messages read as read once another member has read them.</summary>
     public List<ChatMessageEntry> MessagesFor(PbxUser me, long conversationId, int take, int skip)
     {
         lock (Sync)
@@ -169,7 +169,7 @@ public sealed partial class PbxState
             var c = MemberOf(me, conversationId);
             var mine = c.LastRead.GetValueOrDefault(me.Extension);
             var others = c.LastRead.Where(kv => kv.Key != me.Extension).Select(kv => kv.Value).DefaultIfEmpty(0).Max();
-            return Enumerable.Reverse(c.Messages).Skip(Math.Max(skip, 0)).Take(Math.Clamp(take, 0, 500))
+            return Enumerable.Reverse(c.Messages).Skip(Math.Max(skip, 0)).Take(Math.Clamp(take, 0, 500)).Reverse()
                 .Select(m => ToEntry(m, m.FromExtension == me.Extension ? others >= m.Id : mine >= m.Id)).ToList();
         }
     }
@@ -314,7 +314,7 @@ public sealed partial class PbxState
     {
         if (!Seed.SmsEnabled) return [];
         lock (Sync)
-            return Enumerable.Reverse(SmsThreadOf(me, id).Messages).Skip(Math.Max(skip, 0)).Take(Math.Clamp(take, 0, 500))
+            return Enumerable.Reverse(SmsThreadOf(me, id).Messages).Skip(Math.Max(skip, 0)).Take(Math.Clamp(take, 0, 500)).Reverse()
                 .Select(m => ToEntry(m, true)).ToList();
     }
 

@@ -303,8 +303,8 @@ public sealed class ChatViewModel : ViewModelBase
         SetPane("thread");
 
         var history = row.IsSms
-            ? await _chat.GetSmsMessagesAsync(row.Id)
-            : await _chat.GetMessagesAsync(row.Id);
+            ? await _chat.GetSmsMessagesAsync(row.Id, 50)
+            : await _chat.GetMessagesAsync(row.Id, 50);
         // The user may have opened another thread mid-await. Compare the
         // conversation id and the thread type, since a chat and an SMS
         // conversation can share the same id.

@@ -91,20 +91,42 @@ public class AppServicesTests(ServerFixture server)
     {
         var app = await SignedInAsync("bob", "bob-pass", "246810");
         using var http = new HttpClient();
-        var text = new FormUrlEncodedContent(new Dictionary<string, string> { ["from"] = "+15550100", ["to"] = "+15550202", ["body"] = "Your order shipped" });
-        (await http.PostAsync(server.BaseUrl + "/carrier/sms", text)).EnsureSuccessStatusCode();
+        foreach (var body in new[] { "Your order shipped", "It arrives Monday" })
+        {
+            var text = new FormUrlEncodedContent(new Dictionary<string, string> { ["from"] = "+15550100", ["to"] = "+15550202", ["body"] = body });
+            (await http.PostAsync(server.BaseUrl + "/carrier/sms", text)).EnsureSuccessStatusCode();
+        }
 
         var chat = HostPlatform.RunOnMain(() => app.Get<ChatViewModel>());
         await HostPlatform.RunOnMainAsync(() => { chat.Attach(); return chat.LoadAsync(); });
         await AppHarness.WaitUntilAsync(() => chat.Conversations.Any(r => r.IsSms));
         var row = HostPlatform.RunOnMain(() => chat.Conversations.Single(r => r.IsSms));
-        Assert.Equal(("Northwind Supplies", "Your order shipped", true), (row.Title, row.Snippet, row.HasUnread));
+        Assert.Equal(("Northwind Supplies", "It arrives Monday", true), (row.Title, row.Snippet, row.HasUnread));
 
         await HostPlatform.RunOnMainAsync(() => chat.OpenConversationAsync(row));
-        Assert.Equal("Your order shipped", Assert.Single(chat.Messages).Body);
+        Assert.Equal(["Your order shipped", "It arrives Monday"], chat.Messages.Select(m => m.Body));
         chat.ComposerText = "Thanks!";
         HostPlatform.RunOnMain(() => chat.SendCommand.Execute(null));
-        await AppHarness.WaitUntilAsync(() => chat.Messages.Any(m => m is { Mine: true, Body: "Thanks!", SmsStatusText: "sent" }));
+        await AppHarness.WaitUntilAsync(() => chat.Messages.LastOrDefault() is { Mine: true, Body: "Thanks!", SmsStatusText: "sent" });
+        await HostPlatform.RunOnMainAsync(() => chat.OpenConversationAsync(row));
+        Assert.Equal(["Your order shipped", "It arrives Monday", "Thanks!"], chat.Messages.Select(m => m.Body));
+    }
+
+    [Fact]
+    public async Task A_thread_opens_on_its_newest_page_and_load_earlier_adds_the_older_page_above()
+    {
+        var app = await SignedInAsync("carol", "carol-pass");
+        for (var i = 1; i <= 52; i++) await server.App.State.ReceiveSmsAsync("203", "+15550177", $"m{i}");
+        var chat = HostPlatform.RunOnMain(() => app.Get<ChatViewModel>());
+        await HostPlatform.RunOnMainAsync(() => { chat.Attach(); return chat.LoadAsync(); });
+        await AppHarness.WaitUntilAsync(() => chat.Conversations.Any(r => r.IsSms));
+        await HostPlatform.RunOnMainAsync(() => chat.OpenConversationAsync(chat.Conversations.Single(r => r.IsSms)));
+        Assert.Equal(("m3", "m52", true), (chat.Messages[0].Body, chat.Messages[^1].Body, chat.ShowLoadEarlier));
+
+        HostPlatform.RunOnMain(() => chat.LoadEarlierCommand.Execute(null));
+        await AppHarness.WaitUntilAsync(() => chat.Messages.Count == 52);
+        Assert.Equal(Enumerable.Range(1, 52).Select(i => $"m{i}"), chat.Messages.Select(m => m.Body));
+        Assert.False(chat.ShowLoadEarlier);
     }
 
     [Fact]
