@@ -91,10 +91,12 @@ public sealed class HostScreen(HostApp host)
     /// <summary>A list row as built for reading: touching it touches what its template made tappable.</summary>
     sealed record Row(ItemsView List, Element? View);
 
+    static bool TakesTap(Element element) => element is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+
     static View? TappableIn(Element? element) => element switch
     {
         VisualElement { IsVisible: false } => null,
-        View v when v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() => v,
+        View v when TakesTap(v) => v,
         IVisualTreeElement tree => tree.GetVisualChildren().OfType<Element>().Select(TappableIn).FirstOrDefault(t => t is not null),
         _ => null,
     };
@@ -180,7 +182,7 @@ public sealed class HostScreen(HostApp host)
         switch (element)
         {
             case Label label when Text(label) is { Length: > 0 } t:
-                if (label.GestureRecognizers.OfType<TapGestureRecognizer>().Any()) Add(text, label, null, $"link '{t}'");
+                if (TakesTap(label)) Add(text, label, null, $"link '{t}'");
                 else text.AppendLine("    " + t);
                 return;
             case Button button: Add(text, button, null, $"button '{(string.IsNullOrEmpty(button.Text) ? Name(button) : button.Text)}'"); return;
@@ -201,7 +203,7 @@ public sealed class HostScreen(HostApp host)
                 Rows(list, items, list.ItemTemplate, text);
                 HeaderOrFooter(list, structured?.Footer, text);
                 return;
-            case View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
+            case View view when TakesTap(view):
                 // A tappable container that holds controls is listed, then its controls each on their own.
                 if (HoldsControls(view)) { Add(text, view, null, $"tap {(Name(view) is { Length: > 0 } name ? $"'{name}' " : "")}(around what follows)"); break; }
                 Add(text, view, null, $"tap '{TapName(view)}'");
@@ -238,14 +240,14 @@ public sealed class HostScreen(HostApp host)
     static bool HoldsControls(Element element) => ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>().Any(child
         => child is not VisualElement { IsVisible: false }
            && (child is Button or ImageButton or InputView or Switch or CheckBox or Picker or Slider or ItemsView
-               || child is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || HoldsControls(child)));
+               || TakesTap(child) || HoldsControls(child)));
 
     /// <summary>A row's buttons, and each tappable part of it other than the one a tap on the row reaches.</summary>
     void Buttons(Element element, View? rowTap, StringBuilder text)
     {
         if (element is VisualElement { IsVisible: false }) return;
         if (element is Button button) { Add(text, button, null, $"    row button '{(string.IsNullOrEmpty(button.Text) ? Name(button) : button.Text)}'"); return; }
-        if (element is View view && view != rowTap && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+        if (element is View view && view != rowTap && TakesTap(view))
             Add(text, view, null, $"    row tap '{TapName(view)}'");
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()) Buttons(child, rowTap, text);
     }

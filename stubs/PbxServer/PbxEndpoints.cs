@@ -160,10 +160,10 @@ public static class PbxEndpoints
         return s.Voicemails.FirstOrDefault(v => v.Id == id && v.Extension == me.Extension) ?? throw new ApiError(404, "No such voicemail.");
     }
 
-    /// <summary>The caller's own recording (call under Sync).</summary>
     /// <summary>The address the caller reached the system at.</summary>
     private static string WebAddress(HttpContext c) => $"{c.Request.Scheme}://{c.Request.Host}";
 
+    /// <summary>The caller's own recording (call under Sync).</summary>
     private static PbxRecording Recording(PbxState s, HttpContext c, int id)
     {
         var me = s.Me(c);
