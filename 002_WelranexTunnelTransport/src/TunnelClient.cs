@@ -51,12 +51,14 @@ public static class TunnelClient
                 ClientCertificates = [clientCertificate],
                 ClientCertificateContext = SslStreamCertificateContext.Create(clientCertificate, additionalCertificates: null, offline: false),
                 EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls13,
-                RemoteCertificateValidationCallback = (_, cert, _, _) =>
+                RemoteCertificateValidationCallback = (_, cert, _, errors) =>
                 {
                     Trace?.Invoke("dial: server cert received, validating");
                     // A null certificate, or one that is not an X509Certificate2, is rejected.
-                    // Both the chain check and the EKU check must pass.
+                    // The name check, the chain check and the EKU check must all pass; chain errors
+                    // from the platform are left to the chain check against the account CA.
                     var ok = cert is X509Certificate2 leaf
+                             && (errors & SslPolicyErrors.RemoteCertificateNameMismatch) == 0
                              && CertChain.ChainsTo(leaf, ca)
                              && CertChain.IsValidForServerAuth(leaf);
                     Trace?.Invoke("dial: server cert validated");

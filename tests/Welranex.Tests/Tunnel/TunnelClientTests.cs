@@ -62,16 +62,17 @@ public class TunnelClientTests
     public async Task Server_certificate_from_the_account_ca_is_accepted()
     {
         var ca = TestCerts.CreateCa("Account CA");
-        await using var conn = await DialAsync(TestCerts.Issue(ca, "tunnel.test", ServerAuth), ca);
+        await using var conn = await DialAsync(TestCerts.Issue(ca, "127.0.0.1", ServerAuth), ca);
         Assert.Equal("tls", conn.SessionId);
     }
 
     [Fact]
-    public async Task Server_certificate_from_another_ca_or_for_clients_only_is_refused()
+    public async Task Server_certificate_from_another_ca_for_clients_only_or_for_another_name_is_refused()
     {
         var ca = TestCerts.CreateCa("Account CA");
         var other = TestCerts.CreateCa("Other CA");
-        await Assert.ThrowsAsync<AuthenticationException>(() => DialAsync(TestCerts.Issue(other, "tunnel.test", ServerAuth), ca));
-        await Assert.ThrowsAsync<AuthenticationException>(() => DialAsync(TestCerts.Issue(ca, "tunnel.test", ClientAuth), ca));
+        await Assert.ThrowsAsync<AuthenticationException>(() => DialAsync(TestCerts.Issue(other, "127.0.0.1", ServerAuth), ca));
+        await Assert.ThrowsAsync<AuthenticationException>(() => DialAsync(TestCerts.Issue(ca, "127.0.0.1", ClientAuth), ca));
+        await Assert.ThrowsAsync<AuthenticationException>(() => DialAsync(TestCerts.Issue(ca, "tunnel.test", ServerAuth), ca));
     }
 }
