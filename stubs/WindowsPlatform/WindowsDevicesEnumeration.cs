@@ -38,6 +38,9 @@ public class DeviceWatcher
     /// <summary>Never raised: no device was ever added.</summary>
     public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate>? Removed { add { } remove { } }
 
+    /// <summary>Never raised: no device was ever added.</summary>
+    public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate>? Updated { add { } remove { } }
+
     /// <summary>Starts watching; no device matches here, so Added is never raised.</summary>
     public void Start()
     {

@@ -329,16 +329,23 @@ public sealed class ChatViewModel : ViewModelBase
             await (row.IsSms ? _chat.MarkSmsReadAsync(row.Id) : _chat.MarkReadAsync(row.Id));
     }
 
+    private bool _loadingEarlier;
+
     private async Task LoadEarlierAsync()
     {
-        if (_openId == 0) return;
+        // _loadingEarlier blocks a second fetch of the same offset while one is in flight, such as
+        // a double tap.
+        if (_openId == 0 || _loadingEarlier) return;
         var id = _openId;
-        var older = _openIsSms
+        var sms = _openIsSms;
+        _loadingEarlier = true;
+        var older = sms
             ? await _chat.GetSmsMessagesAsync(id, 50, _loadedCount)
             : await _chat.GetMessagesAsync(id, 50, _loadedCount);
+        _loadingEarlier = false;
         // If the user switched threads during the await, the page belongs to the old thread and is
-        // dropped; an empty page also ends paging.
-        if (_openId != id || older == null || older.Count == 0)
+        // dropped; an empty page also ends paging. A chat and an SMS thread can share an id.
+        if (_openId != id || _openIsSms != sms || older == null || older.Count == 0)
         {
             ShowLoadEarlier = false;
             return;
@@ -642,6 +649,8 @@ public sealed class ChatViewModel : ViewModelBase
         var q = _search.Trim();
         var rows = directConversations
             .Where(c => !c.Archived)
+            // Filter index 1 = unread only.
+            .Where(c => _filterIndex != 1 || c.UnreadCount > 0)
             .Where(c => q.Length == 0
                 || c.Title.Contains(q, StringComparison.OrdinalIgnoreCase)
                 || (c.PeerExtension?.Contains(q, StringComparison.OrdinalIgnoreCase) ?? false))

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using Welranex.Mobile.Models;
 using Welranex.Mobile.Services;
 using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.Devices;
 
 namespace Welranex.Mobile.ViewModels;
 
@@ -44,13 +43,9 @@ public sealed class ContactsViewModel : ViewModelBase
 
 		// On a call the directory overlays purple, so a cached blue would contradict the
 		// screen sitting behind. The working cache carries the truth, so each change to
-		// it reapplies the list.
-		if (DeviceInfo.Current.Idiom == DeviceIdiom.Desktop)
-		{
-			// Apply rebuilds a bound collection, so it is marshalled onto the main thread whatever
-			// thread raises Changed.
-			_calls.Changed += () => MainThread.BeginInvokeOnMainThread(Apply);
-		}
+		// it reapplies the list. Apply rebuilds a bound collection, so it is marshalled onto
+		// the main thread whatever thread raises Changed.
+		_calls.Changed += () => MainThread.BeginInvokeOnMainThread(Apply);
 	}
 
 	public string Search

@@ -125,6 +125,14 @@ public sealed partial class InCallViewModel : ViewModelBase
                     _lastConsultError = reason ?? "Consult failed";
                     break;
                 case ConsultState.None:
+                    // An answered consult took the target prompt over for good, so closing it
+                    // resets the prompt as closing the prompt does. An unanswered one reopens it.
+                    if (ConsultAnswered)
+                    {
+                        TransferTarget = string.Empty;
+                        TransferError = string.Empty;
+                        IsAddCallMode = false;
+                    }
                     IsConsultOpen = false;
                     ConsultAnswered = false;
                     // the remote party changed (e.g. a merge turned the call into a conference): show it

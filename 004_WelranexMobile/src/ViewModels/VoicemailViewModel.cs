@@ -339,6 +339,12 @@ public sealed class VoicemailViewModel : ViewModelBase
             // Cleared optimistically; if the server does not record it the row goes back to
             // unheard.
             if (!await _data.MarkVoicemailHeardAsync(row.Id)) row.Unheard = true;
+            else
+            {
+                // The loaded list follows, so filters, searches and the badge count it heard.
+                _all = _all.Select(v => v.Id == row.Id ? v with { Heard = true } : v).ToList();
+                _badges?.SetUnheardVoicemail(_all.Count(v => !v.Heard));
+            }
         }
     }
 
@@ -375,8 +381,11 @@ public sealed class VoicemailViewModel : ViewModelBase
     {
         var target = !row.Saved;
         row.Saved = target; // optimistic, rolled back on failure
-        // If the server rejects the change the flag goes back, so the row matches the server.
+        // If the server rejects the change the flag goes back, so the row matches the server;
+        // otherwise the loaded list follows, so the Saved filter and searches show the new state.
         if (!await _data.SetVoicemailSavedAsync(row.Id, target))
             row.Saved = !target;
+        else
+            _all = _all.Select(v => v.Id == row.Id ? v with { Saved = target } : v).ToList();
     }
 }

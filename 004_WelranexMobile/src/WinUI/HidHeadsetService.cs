@@ -80,6 +80,9 @@ internal sealed class HidHeadsetService : IHeadsetControls
             var w = DeviceInformation.CreateWatcher(Selector);
             w.Added += OnDeviceAdded;
             w.Removed += OnDeviceRemoved;
+            // The watcher raises Added and Removed after its first enumeration only while Updated
+            // has a handler too.
+            w.Updated += (_, _) => { };
             w.Start();
             _watcher = w;
             // The status stays at "No compatible headset detected" until an added device is

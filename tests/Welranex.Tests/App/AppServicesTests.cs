@@ -5,6 +5,7 @@ using Welranex.Mobile.Core;
 using Welranex.Mobile.Models;
 using Welranex.Mobile.Services;
 using Welranex.Mobile.ViewModels;
+using Welranex.Tests.Calls;
 using Welranex.Tests.Server;
 
 namespace Welranex.Tests.App;
@@ -97,11 +98,18 @@ public class AppServicesTests(ServerFixture server)
             (await http.PostAsync(server.BaseUrl + "/carrier/sms", text)).EnsureSuccessStatusCode();
         }
 
+        var store = app.Get<ChatStore>();
+        Assert.True((await store.SendAsync((await store.EnsureDmAsync("203"))!.Value, "read by me")).Sent);
+
         var chat = HostPlatform.RunOnMain(() => app.Get<ChatViewModel>());
         await HostPlatform.RunOnMainAsync(() => { chat.Attach(); return chat.LoadAsync(); });
         await AppHarness.WaitUntilAsync(() => chat.Conversations.Any(r => r.IsSms));
         var row = HostPlatform.RunOnMain(() => chat.Conversations.Single(r => r.IsSms));
         Assert.Equal(("Northwind Supplies", "It arrives Monday", true), (row.Title, row.Snippet, row.HasUnread));
+        Assert.Contains(chat.Conversations, r => r is { IsSms: false, HasUnread: false });
+        HostPlatform.RunOnMain(() => chat.FilterIndex = 1);
+        Assert.All(chat.Conversations, r => Assert.True(r.HasUnread));
+        HostPlatform.RunOnMain(() => chat.FilterIndex = 0);
 
         await HostPlatform.RunOnMainAsync(() => chat.OpenConversationAsync(row));
         Assert.Equal(["Your order shipped", "It arrives Monday"], chat.Messages.Select(m => m.Body));
@@ -116,16 +124,20 @@ public class AppServicesTests(ServerFixture server)
     public async Task A_thread_opens_on_its_newest_page_and_load_earlier_adds_the_older_page_above()
     {
         var app = await SignedInAsync("carol", "carol-pass");
-        for (var i = 1; i <= 52; i++) await server.App.State.ReceiveSmsAsync("203", "+15550177", $"m{i}");
+        for (var i = 1; i <= 102; i++) await server.App.State.ReceiveSmsAsync("203", "+15550177", $"m{i}");
         var chat = HostPlatform.RunOnMain(() => app.Get<ChatViewModel>());
         await HostPlatform.RunOnMainAsync(() => { chat.Attach(); return chat.LoadAsync(); });
         await AppHarness.WaitUntilAsync(() => chat.Conversations.Any(r => r.IsSms));
         await HostPlatform.RunOnMainAsync(() => chat.OpenConversationAsync(chat.Conversations.Single(r => r.IsSms)));
-        Assert.Equal(("m3", "m52", true), (chat.Messages[0].Body, chat.Messages[^1].Body, chat.ShowLoadEarlier));
+        Assert.Equal(("m53", "m102", true), (chat.Messages[0].Body, chat.Messages[^1].Body, chat.ShowLoadEarlier));
 
+        // A double tap loads the older page once.
+        HostPlatform.RunOnMain(() => { chat.LoadEarlierCommand.Execute(null); chat.LoadEarlierCommand.Execute(null); });
+        await AppHarness.WaitUntilAsync(() => chat.Messages.Count == 100);
+        Assert.True(chat.ShowLoadEarlier);
         HostPlatform.RunOnMain(() => chat.LoadEarlierCommand.Execute(null));
-        await AppHarness.WaitUntilAsync(() => chat.Messages.Count == 52);
-        Assert.Equal(Enumerable.Range(1, 52).Select(i => $"m{i}"), chat.Messages.Select(m => m.Body));
+        await AppHarness.WaitUntilAsync(() => chat.Messages.Count == 102);
+        Assert.Equal(Enumerable.Range(1, 102).Select(i => $"m{i}"), chat.Messages.Select(m => m.Body));
         Assert.False(chat.ShowLoadEarlier);
     }
 
@@ -168,6 +180,12 @@ public class AppServicesTests(ServerFixture server)
         await voicemail.TogglePlayAsync(row);
         Assert.False(row.Unheard);
         Assert.True((await app.Get<IPbxData>().GetVoicemailsAsync()).Single().Heard);
+        voicemail.FilterIndex = 1;
+        Assert.Empty(voicemail.Voicemails);
+        voicemail.FilterIndex = 0;
+        await voicemail.ToggleSavedAsync(voicemail.Voicemails.Single());
+        voicemail.FilterIndex = 2;
+        Assert.True(Assert.Single(voicemail.Voicemails).Saved);
         Assert.True(await app.Get<IPbxData>().DeleteVoicemailAsync(row.Id));
 
         var recordings = HostPlatform.RunOnMain(() => app.Get<RecordingsViewModel>());
@@ -179,6 +197,53 @@ public class AppServicesTests(ServerFixture server)
         Assert.Equal(RecordingDeleteOutcome.Deleted, await app.Get<IPbxData>().DeleteRecordingAsync(rec.Id));
         await recordings.LoadAsync();
         Assert.True(recordings.IsEmpty);
+    }
+
+    [Fact]
+    public async Task A_colleagues_call_shows_on_the_contact_list_of_a_phone()
+    {
+        var app = AppHarness.Start("phone");
+        await app.Get<ConfigStore>().SaveAsync(await server.EnrolAsync("carol", "carol-pass"), server.BaseUrl);
+        var contacts = HostPlatform.RunOnMain(() => app.Get<ContactsViewModel>());
+        await HostPlatform.RunOnMainAsync(contacts.LoadAsync);
+        await app.Get<ChatStore>().EnsureLiveAsync();
+        Assert.Contains(contacts.Contacts, c => c is { Number: "202", StatusText: "Available" });
+
+        await using var alice = await Phone.ConnectAsync(server, "alice", "alice-pass");
+        await using var bob = await Phone.ConnectAsync(server, "bob", "bob-pass", "246810");
+        await alice.CallAsync(bob, "202");
+        await AppHarness.WaitUntilAsync(() => contacts.Contacts.Any(c => c is { Number: "202", StatusText: "On a call" }));
+        await alice.Session.HangupAsync();
+    }
+
+    [Fact]
+    public async Task Transfer_after_an_added_call_has_closed_asks_for_a_blind_transfer_target()
+    {
+        var folder = AppHarness.NewDataFolder();
+        HostPlatform.Install(folder);
+        await new ConfigStore().SaveAsync(await server.EnrolAsync("alice", "alice-pass"), server.BaseUrl);
+        var app = AppHarness.Start(data: folder);
+        var session = app.Get<TunnelSession>();
+        await AppHarness.WaitUntilAsync(() => session.IsRegistered);
+        await using var bob = await Phone.ConnectAsync(server, "bob", "bob-pass", "246810");
+        await using var carol = await Phone.ConnectAsync(server, "carol", "carol-pass");
+        var ringing = bob.Incoming();
+        _ = session.CallAsync("202");
+        await ringing;
+        await bob.Session.AnswerAsync();
+        await AppHarness.WaitUntilAsync(() => session.CallAnsweredAt is not null);
+
+        var call = HostPlatform.RunOnMain(() => app.Get<InCallViewModel>());
+        var consulted = carol.Incoming();
+        HostPlatform.RunOnMain(() => { call.AddCallCommand.Execute(null); call.TransferTarget = "203"; call.TransferConfirmCommand.Execute(null); });
+        await consulted;
+        await carol.Session.AnswerAsync();
+        await AppHarness.WaitUntilAsync(() => call.ConsultAnswered);
+        await carol.Session.HangupAsync();
+        await AppHarness.WaitUntilAsync(() => !call.IsConsultOpen);
+        HostPlatform.RunOnMain(() => call.TransferCommand.Execute(null));
+        Assert.Equal(("Transfer to", ""), (call.TargetPromptTitle, call.TransferTarget));
+        await session.HangupAsync();
     }
 
     /// <summary>One second of silence as 8 kHz 16-bit mono WAV.</summary>
