@@ -243,11 +243,10 @@ public partial class PadRootPage : ContentPage
         // not stomp it mid-call.
         if (_padCallView != null)
         {
-            // This check runs only before the await; a call that starts during the fetch is
-            // replaced by the contact detail when it completes.
             return;
         }
 
+        var key = _current;
         var data = _services.GetRequiredService<IPbxData>();
         IReadOnlyList<CallHistoryItem> recent = [];
         try
@@ -263,6 +262,12 @@ public partial class PadRootPage : ContentPage
         catch
         {
             // Detail view's own empty state covers "no recent calls".
+        }
+
+        // A call that started, or another destination chosen, during the fetch keeps the column.
+        if (_padCallView != null || _current != key)
+        {
+            return;
         }
 
         DetailHost.Content = PadDetailViews.ContactDetail(row, recent, number => StartPadCall(number));

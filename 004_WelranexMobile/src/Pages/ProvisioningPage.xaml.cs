@@ -15,6 +15,7 @@ namespace Welranex.Mobile.Pages
     public partial class ProvisioningPage : ContentPage
     {
         private bool _pulsing;
+        private Task? _pulse;
 
         public ProvisioningPage(EnrollmentViewModel vm)
         {
@@ -29,8 +30,10 @@ namespace Welranex.Mobile.Pages
             base.OnAppearing();
             _pulsing = true;
             // Fire-and-forget on purpose: OnAppearing must return, and the loop runs until
-            // OnDisappearing clears the flag.
-            PulseAsync();
+            // OnDisappearing clears the flag. A loop still running from the last appearance sees
+            // the flag set again and carries on, so no second loop starts.
+            if (_pulse is { IsCompleted: false }) return;
+            _pulse = PulseAsync();
         }
 
         protected override void OnDisappearing()

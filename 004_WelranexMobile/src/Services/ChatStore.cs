@@ -156,18 +156,19 @@ public sealed class ChatStore
     /// </summary>
     public async Task EnsureLiveAsync()
     {
-        // While access is revoked nothing reconnects. A second caller arriving mid-connect returns
-        // at once rather than stacking another ConnectAsync.
+        // While access is revoked nothing reconnects. A second caller arriving mid-connect, the
+        // credentials load included, returns at once rather than stacking another ConnectAsync.
         if (_real.IsAccessRevoked || _connecting)
         {
             return;
         }
+        _connecting = true;
         var creds = await GetCredentialsAsync();
         if (creds is null)
         {
+            _connecting = false;
             return;
         }
-        _connecting = true;
         try
         {
             var wasConnected = _live.IsConnected;

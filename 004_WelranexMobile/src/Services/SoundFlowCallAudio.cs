@@ -43,13 +43,14 @@ public sealed class SoundFlowCallAudio : ICallAudio
 
     public Task StartRingingAsync()
     {
+        CancellationToken ct;
         lock (_gate)
         {
             // Only one ring loop runs at a time; a second start while ringing does nothing.
             if (_ringCts is not null) return Task.CompletedTask;
             _ringCts = new CancellationTokenSource();
+            ct = _ringCts.Token;
         }
-        var ct = _ringCts.Token;
         _ = Task.Run(() => RingLoopAsync(ct));
         return Task.CompletedTask;
     }

@@ -93,6 +93,7 @@ public sealed class PadCallViewModel : ViewModelBase, IDisposable
 			if (Set(ref _isMuted, value))
 			{
 				OnPropertyChanged(nameof(MuteBackground));
+				OnPropertyChanged(nameof(MuteGlyphColor));
 			}
 		}
 	}
@@ -105,6 +106,7 @@ public sealed class PadCallViewModel : ViewModelBase, IDisposable
 			if (Set(ref _isOnHold, value))
 			{
 				OnPropertyChanged(nameof(HoldBackground));
+				OnPropertyChanged(nameof(HoldGlyphColor));
 				OnPropertyChanged(nameof(StateText));
 			}
 		}

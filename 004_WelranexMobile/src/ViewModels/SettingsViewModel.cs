@@ -286,6 +286,7 @@ public sealed class SettingsViewModel : ViewModelBase
             _registeredSince = null;
         OnPropertyChanged(nameof(ConnectionLine));
         OnPropertyChanged(nameof(ConnectionDotColor));
+        OnPropertyChanged(nameof(ProfilePresenceColor));
     }
 
     public string ConnectionLine
