@@ -12,7 +12,7 @@ public sealed class TunnelFrameReader(Stream stream)
     /// Reused across calls, so ReadAsync must not run concurrently. The connection calls it
     /// sequentially: handshake first, then the read loop.
     /// </summary>
-    private readonly byte[] _headerBuf = new byte[6];
+    private readonly byte[] _headerBuf = new byte[FrameHeader.Size];
 
     public async ValueTask<TunnelFrame?> ReadAsync(CancellationToken ct = default)
     {

@@ -11,13 +11,13 @@ public sealed class TunnelFrameWriter(Stream stream) : IDisposable
     {
         // The length must fit the 16-bit length field. A larger payload throws before the gate is
         // taken, so nothing is written.
-        if (frame.Payload.Length > 65535)
+        if (frame.Payload.Length > ushort.MaxValue)
         {
-            throw new ArgumentException($"Payload {frame.Payload.Length} exceeds max {65535}.", nameof(frame));
+            throw new ArgumentException($"Payload {frame.Payload.Length} exceeds max {ushort.MaxValue}.", nameof(frame));
         }
         var header = new FrameHeader(frame.Type, frame.Flags, frame.StreamId, (ushort)frame.Payload.Length);
         // Allocated per call because headers are built outside the gate by concurrent callers.
-        var headerBuf = new byte[6];
+        var headerBuf = new byte[FrameHeader.Size];
         header.WriteTo(headerBuf);
 
         // The gate keeps one frame's header, payload and flush together. Interleaved writes would
