@@ -118,7 +118,7 @@ public static class CallSdp
 
         // The name keeps the remote's spelling, such as "OPUS". Build compares it
         // case-insensitively.
-        return new CodecChoice(chosen.Name, chosen.Pt, chosen.Rate, dtmf.Item1, dtmf.Item3);
+        return new CodecChoice(chosen.Name, chosen.Pt, chosen.Rate, dtmf.Pt, dtmf.Rate);
     }
 
     /// <summary>

@@ -216,7 +216,7 @@ public sealed class TunnelMediaSession : IMediaSession
     {
         CodecChoice ch = _choice ?? PcmuFallback;
         // 8000 / 50 = 160 units per 20 ms packet.
-        int rate = ch.DtmfClockRate / 50;            // timestamps per packet (20 ms)
+        int unitsPerPacket = ch.DtmfClockRate / 50;  // timestamps per packet (20 ms)
         uint stampStep = (uint)CurrentCodec().TimestampPerFrame; // RFC 4733 rides the audio clock
         uint stamp;
         // The stamp is read once, so every packet of one event carries the same start timestamp
@@ -229,9 +229,9 @@ public sealed class TunnelMediaSession : IMediaSession
         {
             // Packets 9, 10 and 11 are the repeated end packets.
             bool end = n > 8;
-            // With an 8000 Hz tone clock, rate is 160, so packets 1..8 carry 160, 320 ... 1280,
+            // With an 8000 Hz tone clock, unitsPerPacket is 160, so packets 1..8 carry 160, 320 ... 1280,
             // and end packets 9..11 repeat 1280.
-            ushort dur = (ushort)(Math.Min(n, 8) * rate); // cumulative, RTP TIMESTAMP UNITS (4733 section 2.3.5)
+            ushort dur = (ushort)(Math.Min(n, 8) * unitsPerPacket); // cumulative, RTP TIMESTAMP UNITS (4733 section 2.3.5)
             // ONE critical section for the whole packet build: sequence/timestamp are stamped
             // exactly once per packet, shared with the mic pacer so the two can never hand out
             // the same slot.
@@ -250,7 +250,7 @@ public sealed class TunnelMediaSession : IMediaSession
             await SendSafeAsync(packet).ConfigureAwait(false);
             // Only the eight non-end packets wait, so the three end packets go out back to back;
             // cancelling throws out of Task.Delay, and SendDtmf's finally still reopens the mic.
-            if (!end) await Task.Delay(20, ct).ConfigureAwait(false); // one event per fixed RTP period (4733 section 7.1)
+            if (!end) await Task.Delay(FrameMs, ct).ConfigureAwait(false); // one event per fixed RTP period (4733 section 7.1)
         }
     }
 
@@ -299,8 +299,7 @@ public sealed class TunnelMediaSession : IMediaSession
     {
         if (_rxClock.ElapsedMilliseconds < _rxNextStatAt) return;
         _rxNextStatAt = _rxClock.ElapsedMilliseconds + 5000;
-        var s = $"[RtpRx] codec={_choice?.Name}/{_choice?.PayloadType} frames={_rxFrames} rtcp={_rxRtcp} otherPt={_rxOtherPt} lastPt={_rxLastPt} decodeFail={_rxDecodeFail} played={_rxPlayed} status={_audioStatus} err={_rxLastError}";
-        TunnelSession.Trace?.Invoke(s);
+        TunnelSession.Trace?.Invoke($"[RtpRx] codec={_choice?.Name}/{_choice?.PayloadType} frames={_rxFrames} rtcp={_rxRtcp} otherPt={_rxOtherPt} lastPt={_rxLastPt} decodeFail={_rxDecodeFail} played={_rxPlayed} status={_audioStatus} err={_rxLastError}");
     }
 
     private void OnMediaReceived(ushort streamId, ReadOnlyMemory<byte> packet)
