@@ -654,7 +654,7 @@ public sealed class ChatViewModel : ViewModelBase
             .Where(c => q.Length == 0
                 || c.Title.Contains(q, StringComparison.OrdinalIgnoreCase)
                 || (c.PeerExtension?.Contains(q, StringComparison.OrdinalIgnoreCase) ?? false))
-            .Select(c => (Row: MapRow(c), c.LastMessageAt ?? DateTime.MinValue))
+            .Select(c => (Row: MapRow(c), LastMessageAt: c.LastMessageAt ?? DateTime.MinValue))
             .Concat(
                 smsConversations
                     // Filter index 1 = unread only.
@@ -664,7 +664,7 @@ public sealed class ChatViewModel : ViewModelBase
                         || c.ExternalNumber.Contains(q, StringComparison.OrdinalIgnoreCase))
                     .Select(c => (Row: MapSmsRow(c), c.LastMessageAt))
             )
-            .OrderByDescending(x => x.Item2)
+            .OrderByDescending(x => x.LastMessageAt)
             .Select(x => x.Row)
             .ToList();
 
@@ -778,7 +778,7 @@ public sealed class ChatViewModel : ViewModelBase
         var isGroupThread = !_openIsSms && _chat.Conversations.FirstOrDefault(c => c.Id == _openId) is { MemberCount: > 2 };
         // A sender label appears on the first message of a day and whenever the sender changes
         // from the previous bubble.
-        var showRoster = isGroupThread && !mine && (newDay || _lastBubbleFrom != m.FromExtension);
+        var showSender = isGroupThread && !mine && (newDay || _lastBubbleFrom != m.FromExtension);
         _lastBubbleDay = sent.Date;
         _lastBubbleFrom = m.FromExtension;
 
@@ -796,7 +796,7 @@ public sealed class ChatViewModel : ViewModelBase
 
         return new ChatBubble(
             m.Id, mine, m.Body, m.Body.Length > 0, sent.ToString("HH:mm"),
-            newDay, DayText(sent), showRoster,
+            newDay, DayText(sent), showSender,
             m.FromDisplayName is { Length: > 0 } ? m.FromDisplayName! : m.FromExtension,
             OperatorColors.Get(mine ? "OpAccentSoft" : "OpSurface"),
             mine ? Microsoft.Maui.Controls.LayoutOptions.End : Microsoft.Maui.Controls.LayoutOptions.Start,
@@ -812,8 +812,7 @@ public sealed class ChatViewModel : ViewModelBase
         // while this loop could still be walking it.
         foreach (var bubble in Messages.Where(b => b.IsImageAttachment && b.Image == null).ToList())
         {
-            var attachmentId = bubble.AttachmentId!.Value;
-            _ = LoadImageAsync(attachmentId);
+            _ = LoadImageAsync(bubble.AttachmentId!.Value);
         }
     }
 

@@ -53,8 +53,8 @@ public sealed class ConnectingViewModel : ViewModelBase, IQueryAttributable
         // The call can be answered before this model finishes its construction.
         if (_session.CallAnsweredAt is not null && _session.HasActiveCall)
         {
-            // Queued rather than awaited, since a constructor cannot await. If the OnCall event
-            // also arrives, the _leaving guard makes the second attempt return.
+            // Queued rather than awaited, since a constructor cannot await. If the Answered state
+            // change also arrives, the _leaving guard makes the second attempt return.
             MainThread.BeginInvokeOnMainThread(async () => await GoInCallAsync());
         }
 

@@ -118,7 +118,7 @@ public sealed class ContactsViewModel : ViewModelBase
 		string q = _search.Trim();
 		// What the page shows is the working cache, not the snapshot.
 		var match = _all
-			.Select(c => (c, EffectivePresence(c)))
+			.Select(c => (c, presence: EffectivePresence(c)))
 			.Where(x =>
 			{
 				// Search is trimmed, so blank or whitespace-only text matches every contact. Name
@@ -129,8 +129,8 @@ public sealed class ContactsViewModel : ViewModelBase
 				// Index 1 keeps Available, 2 keeps DND or Talking; 0 and any other index keep all.
 				bool filter = _filterIndex switch
 				{
-					1 => x.Item2 == Presence.Available,
-					2 => IsBusy(x.Item2),
+					1 => x.presence == Presence.Available,
+					2 => IsBusy(x.presence),
 					_ => true,
 				};
 				return text && filter;

@@ -538,10 +538,10 @@ public sealed class DesktopShellViewModel : ViewModelBase
             // Re-evaluate the strip once identity has loaded.
             UpdateCallStrip();
         }
-        var hasLiveBlf = await _data.HasLiveFeedsAsync();
+        var hasLiveFeeds = await _data.HasLiveFeedsAsync();
         // Presence writes and desk-phone dialing depend on this flag, so it is re-checked on every
         // refresh.
-        IsPresenceLocal = !hasLiveBlf;
+        IsPresenceLocal = !hasLiveFeeds;
         var history = await _data.GetCallHistoryAsync();
         var voicemails = await _data.GetVoicemailsAsync();
         var keys = await _data.GetBlfKeysAsync();

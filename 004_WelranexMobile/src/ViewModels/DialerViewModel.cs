@@ -28,9 +28,9 @@ public sealed record DialerSuggestion(
     bool IsMissed);
 
 /// <summary>
-/// One dial surface for every destination (Notion): numbers, SIP URIs, letters, and dial codes all type and
+/// One dial surface for every destination: numbers, SIP URIs, letters, and dial codes all type and
 /// dial from here. The destination picker (<see cref="DialDevice"/>) decides where the call goes — the device
-/// or the desk phone. → <see cref="InCallViewModel"/> (device) / <see cref="PbxData.CtiDialAsync"/> (desk);
+/// or the desk phone. → <see cref="InCallViewModel"/> (device) / <see cref="IPbxData.CtiDialAsync"/> (desk);
 /// "anywhere, anyhow": the path the PBX normally hands to ChanX is accepted directly.
 /// </summary>
 public sealed class DialerViewModel : ViewModelBase
@@ -71,7 +71,7 @@ public sealed class DialerViewModel : ViewModelBase
     public async Task DialSuggestionAsync(DialerSuggestion s) => await DialAsync(s.Number);
 
     /// <summary>
-    /// Places a call to <paramref name="number"/> from the shared dial surface (Notion) — the one place
+    /// Places a call to <paramref name="number"/> from the shared dial surface — the one place
     /// every destination goes: the device tunnel (→ <see cref="InCallViewModel"/>) or the desk phone, chosen
     /// by the destination picker. Shared by the keypad, suggestion rows and history rows. SIP URIs
     /// (user@host) dial verbatim either way — the PBX normally hands the device that exact path to ChanX.
@@ -80,7 +80,7 @@ public sealed class DialerViewModel : ViewModelBase
     {
         // An empty number is ignored, so a row with an empty number places no call.
         if (number.Length == 0) return;
-        // Desk destination (Notion): the system rings the desk Yealink and the call is integrated
+        // Desk destination: the system rings the desk Yealink and the call is integrated
         // (BLF / hold / transfer light up) exactly like an inner call — instead of dialling on the device.
         if (_ui.DialDevice == DialDevice.DeskPhone && await _data.HasLiveFeedsAsync())
         {
@@ -241,7 +241,7 @@ public sealed class DialerViewModel : ViewModelBase
         _contacts = await _data.GetContactsAsync();
         _history = await _data.GetCallHistoryAsync();
         RebuildSuggestions();
-        // Caller-ID choice (Notion): the account's PBX numbers behind a picker, default = the
+        // Caller-ID choice: the account's PBX numbers behind a picker, default = the
         // account's default. Off-PBX hosts return nothing — the picker keeps only the Default row and
         // the call keeps dialling the default, exactly as before.
         await LoadMyNumbersAsync();

@@ -1,7 +1,6 @@
 using Welranex.Mobile.Services;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
-using MauiApp = Microsoft.Maui.Controls.Application;
 
 namespace Welranex.Mobile.ViewModels;
 
@@ -481,7 +480,7 @@ public sealed class EnrollmentViewModel : ViewModelBase
         ProvisioningStage = 4;
         await Task.Delay(250);
         ProvisioningStage = 5;
-        ((App)MauiApp.Current!).ShowMainApp();
+        ((App)Application.Current!).ShowMainApp();
     }
 
     /// <summary>Waits until the session reports it is registered, or until <paramref name="timeout"/> passes.</summary>

@@ -237,7 +237,7 @@ namespace Welranex.Mobile.ViewModels
         {
             // A null or empty queue name falls back to the queue number.
             var queue = string.IsNullOrEmpty(c.QueueName) ? c.QueueNumber : c.QueueName!;
-            var what = c.CalledBack
+            var routeText = c.CalledBack
                 ? queue + " · called back"
                 : queue + " · waited " + Format.Duration(c.WaitSeconds);
             // HasRoute is always true here because the route text always contains the queue.
@@ -253,7 +253,7 @@ namespace Welranex.Mobile.ViewModels
                 IsInbound: c.CalledBack,
                 IsOutbound: false,
                 OperatorColors.Get(c.CalledBack ? "OpInk" : "OpError"),
-                what,
+                routeText,
                 true,
                 c.StartedUtc.LocalDateTime.ToString("h:mm tt"),
                 OperatorColors.Get(c.CalledBack ? "OpInk" : "OpErrorInk"));

@@ -698,8 +698,7 @@ public sealed partial class InCallViewModel : ViewModelBase
         TransferError = string.Empty;
         try
         {
-            var ok = await _session.BlindTransferAsync(target);
-            if (!ok)
+            if (!await _session.BlindTransferAsync(target))
             {
                 TransferError = "Transfer failed — still connected";
             }
@@ -772,7 +771,7 @@ public sealed partial class InCallViewModel : ViewModelBase
         {
             if (!await _session.StartConsultAsync(target))
             {
-                // The prompt is reopened on failure. A Starting event may already have closed it
+                // The prompt is reopened on failure. A Ringing consult event may already have closed it
                 // by opening the consult panel.
                 IsTransferOpen = true;
                 TransferError = _lastConsultError.Length > 0

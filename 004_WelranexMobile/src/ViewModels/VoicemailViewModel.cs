@@ -57,7 +57,7 @@ public sealed class VoicemailRow : PlayableRow
     public string Transcript { get; }
     public bool HasTranscript { get; }
 
-    // Bold the name while unheard; flip back on play (markPlayed role).
+    // Bold the name while unheard; flip back on play.
     bool _unheard;
     public bool Unheard
     {
@@ -331,7 +331,7 @@ public sealed class VoicemailViewModel : ViewModelBase
     {
         // Resolve the file URL lazily, only when playback actually starts.
         await _playback.ToggleAsync(row, () => _data.GetVoicemailAudioAsync(row.Id));
-        // After a play begins the row is marked heard (markPlayed parity),
+        // After a play begins the row is marked heard,
         // mirrored to the server so the message's unheard state clears.
         if (row.Unheard && ReferenceEquals(_playback.PlayingRow, row))
         {
