@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace Welranex.Mobile.Services;
 
 /// <summary>
-/// Phase 8 hub: owns the conversation list + unread badge, proxies the
+/// Chat hub: owns the conversation list + unread badge, proxies the
 /// server chat/voicemail REST surface, bridges the live SignalR connection
 /// into events the UI subscribes to, and reuses the user's existing server
 /// credentials — the same pattern as <see cref="RealPbxData"/>: no token, no
@@ -77,7 +77,7 @@ public sealed class ChatStore
         _live.SmsMessagePosted += OnSmsLiveMessage;
         _live.SmsStatusChanged += e => SmsStatusChanged?.Invoke(e);
         _live.SmsConversationChanged += OnSmsLiveConversationChanged;
-        // Always-on (SPEC-81): call-state frames drive the activity screen's
+        // Always-on: call-state frames drive the activity screen's
         // Current surface, and a reconnect resyncs both lists so transitions
         // missed while detached are caught up. The server holds no call
         // state, so no snapshot is replayed — the activity screen re-baselines
@@ -104,7 +104,7 @@ public sealed class ChatStore
     public IReadOnlyList<ChatConversationEntry> Conversations => _conversations;
 
     /// <summary>
-    /// Cell SMS inbox (W7): the extension's inbox numbers, each picking the
+    /// Cell SMS inbox: the extension's inbox numbers, each picking the
     /// conversation that owns its most recent SMS, server-sorted — the same
     /// primitive the PBX's own SmsInbox.razor uses. A different list from
     /// <see cref="Conversations"/> with its own row model and segregated
@@ -123,7 +123,7 @@ public sealed class ChatStore
     /// <summary>
     /// Total unread count across the caller's visible conversations — the
     /// "inbox" half of the floating-island badge (call activity is the other
-    /// half, see R20 in the design doc).
+    /// half).
     /// </summary>
     public int UnreadTotal { get; private set; }
     public event Action? ConversationsChanged;
@@ -138,14 +138,14 @@ public sealed class ChatStore
     /// <summary>
     /// Whether the currently-selected server has the chat/SMS feature
     /// enabled (the Chat tab's toggle). Derived from the same config the data
-    /// calls use — the same pattern <see cref="RealPbxData.HasConfigured"/>
+    /// calls use — the same pattern <see cref="RealPbxData.HasLiveFeedsAsync"/>
     /// uses, so the tab's visibility tracks the server picker automatically.
     /// </summary>
     public async Task<bool> HasChatAsync()
         => await GetCredentialsAsync() is not null;
 
     /// <summary>
-    /// Always-on connect (SPEC-81, supersedes SPEC-79's lazy/TTL-scheduler
+    /// Always-on connect (not a lazy/TTL-scheduler
     /// model): idempotent — no-ops while connected. On a connect it also
     /// resyncs the conversation list, which covers conversations created *for*
     /// this account while it sat in the background. Called from the activity
@@ -292,7 +292,7 @@ public sealed class ChatStore
     }
 
     /// <summary>
-    /// Catches up on active/ringing calls (SPEC-81): the server holds no call
+    /// Catches up on active/ringing calls: the server holds no call
     /// state, so a (re)connected receiver baselines from done-COM-derived
     /// presence (<c>/system/presence/calls</c>) and relies on the following
     /// call-state frames for the rest. Called on connect/reconnect and when
@@ -340,7 +340,7 @@ public sealed class ChatStore
     }
 
     /// <summary>
-    /// Persist first, fan out after (P2): the row is committed before the
+    /// Persist first, fan out after: the row is committed before the
     /// fan-out is best-effort, so a live-push failure still leaves the
     /// composer clean and the message in history.
     /// </summary>

@@ -25,7 +25,7 @@ public sealed class ConfigStore
 
     /// <summary>
     /// True when an active server host is remembered — a per-account device
-    /// token may still need to be ensured first (see <c>RealPbxData.HasConfigured</c>).
+    /// token may still need to be ensured first (see <c>RealPbxData.HasLiveFeedsAsync</c>).
     /// </summary>
     public bool HasConfig
         => Preferences.Default.ContainsKey("welranex.system.baseUrl");
@@ -48,7 +48,7 @@ public sealed class ConfigStore
 
     /// <summary>Opens <paramref name="path"/> on the configured server's own
     /// domain (e.g. "/help") in the platform's own browser — never an inline
-    /// HTML dialog (SPEC-74's own rule: a big inline sheet is exactly what
+    /// HTML dialog (a big inline sheet is exactly what
     /// "system content goes on the server site, not a native dialog" bans).
     /// No-ops when no server is configured at all.</summary>
     public async Task OpenSystemPathAsync(string path)
@@ -100,14 +100,13 @@ public sealed class ConfigStore
         }
         try
         {
-            var res = new StoredConfig(DevConfig.Parse(json), baseUrl);
             // Cached only after a successful parse. A malformed secret is re-read and re-parsed on
             // every call.
-            return _cached = res;
+            return _cached = new StoredConfig(DevConfig.Parse(json), baseUrl);
         }
         catch (Exception)
         {
-            // malformed — treat as unconfigured (P3)
+            // malformed — treat as unconfigured
             return null;
         }
     }
@@ -115,8 +114,7 @@ public sealed class ConfigStore
     /// <summary>
     /// Writes the account config secret and remembers this server as the
     /// active one — always-set on every successful provisioning call (login or
-    /// register), never write-once (see spec-0a-implementation-report.md's
-    /// flagged point 1).
+    /// register), never write-once.
     /// </summary>
     public async Task SaveAsync(DevConfig config, string baseUrl)
     {

@@ -93,16 +93,15 @@ public sealed class FakePbxData : IPbxData
             new CallHistoryItem(CallDirection.Outbound, "5135550187", "Mike Alvarez",      now.AddDays(-6),     510, false, null)
         ];
 
-        var voicemails = new VoicemailItem[]
-        {
+        // A List, so rows can be replaced and removed.
+        _voicemails =
+        [
             new("fake-vm-1", "9375550116", "Carol Jenkins", now.AddMinutes(-48), 34, false, "Hi, it's Carol from accounts. Just checking on the invoice from last week, give me a call back when…", false),
             new("fake-vm-2", "5135550187", "Mike Alvarez", now.AddHours(-5), 71, false, "Hey, Mike here. The install at the Winton Road site is done but there's a question about the second line…", false),
             new("fake-vm-3", "5135550142", "Riverside Dental", now.AddHours(-26), 19, true, "This is Riverside Dental confirming the appointment tomorrow at nine thirty.", false),
             new("fake-vm-4", "6065550133", "Unknown", now.AddDays(-2), 52, true, null, false),
             new("fake-vm-5", "5135550171", "Hamilton Supply Co", now.AddDays(-4), 12, true, "Your order is ready for pickup at the front counter.", false)
-        };
-        // Copied into a List so rows can be replaced and removed.
-        _voicemails = [.. voicemails];
+        ];
 
         _blfKeys =
         [

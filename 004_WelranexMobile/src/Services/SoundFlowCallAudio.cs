@@ -1,7 +1,6 @@
 using System.Linq;
 using SIPSorcery.Media;
 using SIPSorceryMedia.Abstractions;
-using SoundFlow.Abstracts.Devices;
 using SoundFlow.Extensions.WebRtc.Apm;
 using SIPSorceryMedia.SoundFlow;
 using Welranex.Mobile.Core;
@@ -183,9 +182,9 @@ public sealed class SoundFlowCallAudio : ICallAudio
         {
             try
             {
-                SoundFlowAudioSource? s; SoundFlowAudioEndPoint? k;
-                lock (_gate) { s = _source; k = _sink; }
-                s?.EnableAudioProcessing(k?.PlaybackDevice as AudioDevice, enableNoiseSuppression: false,
+                SoundFlowAudioSource? source; SoundFlowAudioEndPoint? sink;
+                lock (_gate) { source = _source; sink = _sink; }
+                source?.EnableAudioProcessing(sink?.PlaybackDevice, enableNoiseSuppression: false,
                     noiseSuppressionLevel: NoiseSuppressionLevel.High, transientNoiseSuppression: true,
                     enableHighPassFilter: false, enableAutoGainControl: false, adaptDigital: true,
                     streamDelayMs: 40);

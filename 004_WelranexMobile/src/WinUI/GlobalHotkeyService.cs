@@ -109,9 +109,9 @@ internal sealed class GlobalHotkeyService : IGlobalHotkeys
 
         // Everything is torn down first, so a changed or removed gesture never stays bound under
         // its old chord.
-        foreach (HotkeyAction id in _registered)
+        foreach (HotkeyAction action in _registered)
         {
-            UnregisterHotKey(_hwnd, HotkeyId(id));
+            UnregisterHotKey(_hwnd, HotkeyId(action));
         }
         _registered.Clear();
         _conflicts.Clear();
@@ -181,10 +181,10 @@ internal sealed class GlobalHotkeyService : IGlobalHotkeys
     {
         MainThread.BeginInvokeOnMainThread(() =>
         {
-            Microsoft.UI.Xaml.Window? companion = Win32Window.Companion();
-            if (companion is not null)
+            Microsoft.UI.Xaml.Window? mainWindow = Win32Window.MainWindow();
+            if (mainWindow is not null)
             {
-                Win32Window.BringToFront(Win32Window.HandleOf(companion));
+                Win32Window.BringToFront(Win32Window.HandleOf(mainWindow));
             }
         });
     }

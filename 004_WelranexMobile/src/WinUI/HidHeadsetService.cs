@@ -260,16 +260,16 @@ internal sealed class HidHeadsetService : IHeadsetControls
             // leaves that field null, and its button is ignored.
             _hookDesc = device.GetBooleanControlDescriptions(HidReportType.Input, 0x000B, 0x0020).FirstOrDefault();
             _muteDesc = device.GetBooleanControlDescriptions(HidReportType.Input, 0x000B, 0x002F).FirstOrDefault();
-            var outs = device.GetBooleanControlDescriptions(HidReportType.Output, 0x0008, 0x0017);
-            var rings = device.GetBooleanControlDescriptions(HidReportType.Output, 0x0008, 0x0018);
-            var lamps = device.GetBooleanControlDescriptions(HidReportType.Output, 0x0008, 0x0009);
+            var offHookLeds = device.GetBooleanControlDescriptions(HidReportType.Output, 0x0008, 0x0017);
+            var ringLeds = device.GetBooleanControlDescriptions(HidReportType.Output, 0x0008, 0x0018);
+            var muteLeds = device.GetBooleanControlDescriptions(HidReportType.Output, 0x0008, 0x0009);
             // The output LEDs are kept as one flat list. SendLedsToAsync regroups them by report
             // id and picks each state from its usage id.
-            var combined = new HidBooleanControlDescription[outs.Count + rings.Count + lamps.Count];
+            var combined = new HidBooleanControlDescription[offHookLeds.Count + ringLeds.Count + muteLeds.Count];
             var j = 0;
-            foreach (var o in outs) combined[j++] = o;
-            foreach (var r in rings) combined[j++] = r;
-            foreach (var l in lamps) combined[j++] = l;
+            foreach (var led in offHookLeds) combined[j++] = led;
+            foreach (var led in ringLeds) combined[j++] = led;
+            foreach (var led in muteLeds) combined[j++] = led;
             _ledDescs = combined;
         }
         catch

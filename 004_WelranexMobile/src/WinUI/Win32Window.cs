@@ -92,7 +92,7 @@ internal static class Win32Window
     /// The app's main native window: the platform view of the first MAUI window, or null before
     /// it has one.
     /// </summary>
-    public static Microsoft.UI.Xaml.Window? Companion() =>
+    public static Microsoft.UI.Xaml.Window? MainWindow() =>
         Application.Current?.Windows.FirstOrDefault()?.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
 
     public static nint HandleOf(Microsoft.UI.Xaml.Window window) =>
