@@ -3,7 +3,7 @@ using Microsoft.Maui.Controls;
 
 namespace Welranex.Mobile.Controls;
 
-// Mail-style hover affordance (KTD-16). Shows the hidden trailing action (phone handset)
+// Mail-style hover affordance. Shows the hidden trailing action (phone handset)
 // only while the pointer is over the row — the call affordance. The row wires Pointer
 // Entered/Exited to these handlers; the views are resolved by StyleId ("CallAffordance")
 // in the enclosing XAML tree (Grid.Children would only search the Grid itself).

@@ -109,26 +109,26 @@ namespace Welranex.Mobile.Pages {
             NumberEntry.Unfocused += OnFieldFocusChanged;
             InputRow.Children.Add(NumberEntry);
 
-            var InlineClearButton = new Grid();
-            Grid.SetColumn(InlineClearButton, 1);
-            InlineClearButton.WidthRequest = 28;
-            InlineClearButton.HeightRequest = 28;
-            InlineClearButton.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasInput"));
-            InlineClearButton.VerticalOptions = LayoutOptions.Center;
+            var InlineBackspaceButton = new Grid();
+            Grid.SetColumn(InlineBackspaceButton, 1);
+            InlineBackspaceButton.WidthRequest = 28;
+            InlineBackspaceButton.HeightRequest = 28;
+            InlineBackspaceButton.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasInput"));
+            InlineBackspaceButton.VerticalOptions = LayoutOptions.Center;
 
-            var ClearIcon = new ShapePath();
-            ClearIcon.SetValue(ShapePath.DataProperty, Res("IconBackspace"));
-            ClearIcon.SetValue(VisualElement.StyleProperty, Res("OpIconButtonGlyph"));
-            InlineClearButton.Children.Add(ClearIcon);
+            var BackspaceIcon = new ShapePath();
+            BackspaceIcon.SetValue(ShapePath.DataProperty, Res("IconBackspace"));
+            BackspaceIcon.SetValue(VisualElement.StyleProperty, Res("OpIconButtonGlyph"));
+            InlineBackspaceButton.Children.Add(BackspaceIcon);
 
-            var ClearButton = new Button();
-            ClearButton.SetValue(VisualElement.StyleProperty, Res("OpRowOverlayButton"));
-            ClearButton.CornerRadius = 7;
-            ClearButton.SetBinding(Button.CommandProperty, new Binding("BackspaceCommand"));
-            SemanticProperties.SetDescription(ClearButton, "Backspace");
-            InlineClearButton.Children.Add(ClearButton);
+            var BackspaceButton = new Button();
+            BackspaceButton.SetValue(VisualElement.StyleProperty, Res("OpRowOverlayButton"));
+            BackspaceButton.CornerRadius = 7;
+            BackspaceButton.SetBinding(Button.CommandProperty, new Binding("BackspaceCommand"));
+            SemanticProperties.SetDescription(BackspaceButton, "Backspace");
+            InlineBackspaceButton.Children.Add(BackspaceButton);
 
-            InputRow.Children.Add(InlineClearButton);
+            InputRow.Children.Add(InlineBackspaceButton);
             InputBorder.Content = InputRow;
             InputArea.Children.Add(InputBorder);
             InputStack.Children.Add(InputArea);
@@ -141,9 +141,9 @@ namespace Welranex.Mobile.Pages {
             DialAndButtons.Children.Add(InputPanel);
 
             // Suggestions area
-            var DialGrid = new Grid();
-            Grid.SetRow(DialGrid, 1);
-            DialGrid.RowDefinitions = new RowDefinitionCollection(
+            var SuggestionsGrid = new Grid();
+            Grid.SetRow(SuggestionsGrid, 1);
+            SuggestionsGrid.RowDefinitions = new RowDefinitionCollection(
                 new RowDefinition(GridLength.Auto),
                 new RowDefinition(GridLength.Star));
 
@@ -155,7 +155,7 @@ namespace Welranex.Mobile.Pages {
             SuggestHeader.CharacterSpacing = 1;
             SuggestHeader.SetValue(Label.TextColorProperty, Res("OpMutedSoft"));
             SuggestHeader.Padding = new Thickness(12, 5, 12, 3);
-            DialGrid.Children.Add(SuggestHeader);
+            SuggestionsGrid.Children.Add(SuggestHeader);
 
             var SuggestScroll = new ScrollView();
             Grid.SetRow(SuggestScroll, 1);
@@ -257,7 +257,7 @@ namespace Welranex.Mobile.Pages {
             });
             BindableLayout.SetItemTemplate(SuggestionsList, SuggestionTemplate);
             SuggestScroll.Content = SuggestionsList;
-            DialGrid.Children.Add(SuggestScroll);
+            SuggestionsGrid.Children.Add(SuggestScroll);
 
             var HintLabel = new Label();
             Grid.SetRow(HintLabel, 1);
@@ -269,7 +269,7 @@ namespace Welranex.Mobile.Pages {
             HintLabel.HorizontalOptions = LayoutOptions.Start;
             HintLabel.VerticalOptions = LayoutOptions.End;
             HintLabel.Margin = new Thickness(12, 0, 0, 30);
-            DialGrid.Children.Add(HintLabel);
+            SuggestionsGrid.Children.Add(HintLabel);
 
             var SipStatusLabel = new Label();
             Grid.SetRow(SipStatusLabel, 1);
@@ -286,7 +286,7 @@ namespace Welranex.Mobile.Pages {
             SipReadyTrigger.Value = "True";
             SipReadyTrigger.Setters.Add(new Setter { Property = Label.TextColorProperty, Value = Res("OpSuccessInk") });
             SipStatusLabel.Triggers.Add(SipReadyTrigger);
-            DialGrid.Children.Add(SipStatusLabel);
+            SuggestionsGrid.Children.Add(SipStatusLabel);
 
             var CallerIdRow = new Grid();
             Grid.SetRow(CallerIdRow, 1);
@@ -315,8 +315,8 @@ namespace Welranex.Mobile.Pages {
             SemanticProperties.SetDescription(CallerIdPicker, "Caller ID for this call");
             CallerIdRow.Children.Add(CallerIdPicker);
 
-            DialGrid.Children.Add(CallerIdRow);
-            DialAndButtons.Children.Add(DialGrid);
+            SuggestionsGrid.Children.Add(CallerIdRow);
+            DialAndButtons.Children.Add(SuggestionsGrid);
 
             // Call panel
             var CallPanel = new Grid();
@@ -330,11 +330,11 @@ namespace Welranex.Mobile.Pages {
             CallPanelHairline.SetValue(BoxView.ColorProperty, Res("OpHairline"));
             CallPanel.Children.Add(CallPanelHairline);
 
-            var FromStack = new VerticalStackLayout();
-            Grid.SetRow(FromStack, 1);
-            FromStack.Padding = new Thickness(12, 10, 12, 14);
-            FromStack.Spacing = 8;
-            FromStack.SetValue(VisualElement.BackgroundColorProperty, Res("OpSurface"));
+            var KeypadStack = new VerticalStackLayout();
+            Grid.SetRow(KeypadStack, 1);
+            KeypadStack.Padding = new Thickness(12, 10, 12, 14);
+            KeypadStack.Spacing = 8;
+            KeypadStack.SetValue(VisualElement.BackgroundColorProperty, Res("OpSurface"));
 
             var KeypadGrid = new Grid();
             KeypadGrid.RowDefinitions = new RowDefinitionCollection(
@@ -387,7 +387,7 @@ namespace Welranex.Mobile.Pages {
             AddKey(3, 1, "0", "+");
             AddKey(3, 2, "#", " ");
 
-            FromStack.Children.Add(KeypadGrid);
+            KeypadStack.Children.Add(KeypadGrid);
 
             var CallButtonWrap = new Grid();
             CallButtonWrap.HeightRequest = 46;
@@ -427,8 +427,8 @@ namespace Welranex.Mobile.Pages {
             CallLabelRow.Children.Add(CallLabel);
 
             CallButtonWrap.Children.Add(CallLabelRow);
-            FromStack.Children.Add(CallButtonWrap);
-            CallPanel.Children.Add(FromStack);
+            KeypadStack.Children.Add(CallButtonWrap);
+            CallPanel.Children.Add(KeypadStack);
             DialAndButtons.Children.Add(CallPanel);
 
             Content = DialAndButtons;
