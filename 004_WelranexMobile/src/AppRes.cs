@@ -1,4 +1,4 @@
-using ColorRes = Microsoft.Maui.Graphics.Color;
+using Color = Microsoft.Maui.Graphics.Color;
 using Colors = Microsoft.Maui.Graphics.Colors;
 
 namespace Welranex.Mobile
@@ -35,6 +35,6 @@ namespace Welranex.Mobile
         }
 
         // Colour shorthand with the TRANSPARENT error path.
-        public static ColorRes GetColor(string key) => Get<ColorRes>(key) ?? Colors.Transparent;
+        public static Color GetColor(string key) => Get<Color>(key) ?? Colors.Transparent;
     }
 }
