@@ -229,8 +229,8 @@ public sealed class TunnelMediaSession : IMediaSession
         {
             // Packets 9, 10 and 11 are the repeated end packets.
             bool end = n > 8;
-            // With an 8000 Hz tone clock, unitsPerPacket is 160, so packets 1..8 carry 160, 320 ... 1280,
-            // and end packets 9..11 repeat 1280.
+            // With an 8000 Hz tone clock, unitsPerPacket is 160, so packets 1..8 carry 160, 320 ...
+            // 1280, and end packets 9..11 repeat 1280.
             ushort dur = (ushort)(Math.Min(n, 8) * unitsPerPacket); // cumulative, RTP TIMESTAMP UNITS (4733 section 2.3.5)
             // ONE critical section for the whole packet build: sequence/timestamp are stamped
             // exactly once per packet, shared with the mic pacer so the two can never hand out

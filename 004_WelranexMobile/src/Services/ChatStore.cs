@@ -145,8 +145,7 @@ public sealed class ChatStore
         => await GetCredentialsAsync() is not null;
 
     /// <summary>
-    /// Always-on connect (not a lazy/TTL-scheduler
-    /// model): idempotent — no-ops while connected. On a connect it also
+    /// Always-on connect: idempotent — no-ops while connected. On a connect it also
     /// resyncs the conversation list, which covers conversations created *for*
     /// this account while it sat in the background. Called from the activity
     /// poll's cold path and on foreground resume; a failed attempt is simply
